@@ -7,8 +7,7 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Xml;
 using Siemens.Welrator.Hmi.Utah.Framework;
-using Siemens.Welrator.Hmi.Utah.Transfer.Commons;
-using Siemens.Welrator.Hmi.Utah.Transfer.Enums;
+using Service = Siemens.Welrator.Hmi.Utah.Transfer;
 using TransferClientLib;
 using TransferToolLib;
 
@@ -25,6 +24,10 @@ public partial class RuntimeLayer : IDisposable
 	private readonly AutoResetEvent queryStatusEvent = new AutoResetEvent(initialState: false);
 
 	private bool isEventsBound;
+
+	private readonly int iLangID = Thread.CurrentThread.CurrentUICulture.LCID;
+
+	private static string GetResponseFile => Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".xml");
 
 	/* delegates */
 

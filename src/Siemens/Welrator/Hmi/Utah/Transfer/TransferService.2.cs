@@ -11,15 +11,10 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Xml;
-using Common.Interfaces;
-using Common.Services.Interfaces;
-using Common.Utils.Helpers;
-using Framework.Interfaces;
 using Siemens.Welrator.Hmi.Utah.Common.Base;
 using Siemens.Welrator.Hmi.Utah.Common.Services;
 using Siemens.Welrator.Hmi.Utah.Framework;
 using Siemens.Welrator.Hmi.Utah.SystemDiagnosis;
-using S7DosWrapper = Siemens.Welrator.Hmi.Utah.Transfer.S7DosWrapper;
 using TransferToolLib;
 
 namespace Siemens.Welrator.Hmi.Utah.Transfer

@@ -671,7 +671,7 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
                         string textId = msgParts[1];
                         retStr = resManager.GetString(textId);
 
-                        if (msgParts.Length >= 4)
+                        if (msgParts.Length >= 4 && msgParts[2].Equals("FileInTempPath", StringComparison.InvariantCultureIgnoreCase))
                         {
                             if (msgParts[2].Equals("FileInTempPath", StringComparison.InvariantCultureIgnoreCase))
                             {

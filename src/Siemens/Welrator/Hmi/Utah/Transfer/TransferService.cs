@@ -23,7 +23,6 @@ using Siemens.Welrator.Hmi.Utah.SystemDiagnosis;
 using Siemens.Welrator.Hmi.Utah.Framework;
 using Siemens.Welrator.Hmi.Utah.Project;
 using Siemens.Welrator.Hmi.Utah.Text;
-using Siemens.Welrator.Hmi.Utah.WinCCConfiguration;
 
 using TransferToolLib;
 

@@ -1,0 +1,32 @@
+// Stand-in for TransferTool.exe's type library (TransferToolLib): the result codes of the COM server that commands the panels.
+namespace TransferToolLib
+{
+	public enum ENTRCE_RESULT
+	{
+		NO_ERROR = 0,
+		SUCCESS = NO_ERROR,
+		TransferSuccess = NO_ERROR,
+		FAILED = 1,
+		WRONG_PARAMS = 2,
+		MissingParameter = 3,
+		UnknownToolError = 4,
+		OSVersionMismatch = 5,
+		PPIcableNotConnected = 6,
+		USER_CANCELLED = 7,
+		USER_REJECTED_AUTHENTICATION = 8,
+		USER_NO_CONNECTION_WITHOUT_PW = 9,
+		CONNECTION_TO_GP_NO_AUTH = 10,
+		CONNECT_FAILED = 0x01010000,
+		PROJECT_FILE_FAULTY = 0x03020600,
+		WRONG_OS_VERSION = 0x03050000,
+		WRONG_TARGET_DEVICE = 0x03060000,
+		NOT_SUPPORTED = 0x030A0000,
+		BOOTSCREEN_INVALID = 0x030B0000,
+		WRONG_OS_VERSION_INFO = 0x030C0000,
+		CANCELLED = 0x04000000,
+		TRANSFER_ALREADY_RUNNING = 0x04010001,
+		NO_DOWNLOAD_DLL = 0x06000000,
+		NO_VALID_SETTINGS = 0x06010000,
+		PROSAVE_NOT_INSTALLED = 0x06020000
+	}
+}
