@@ -36,7 +36,7 @@ namespace EngineeringSystem
 		private static readonly JsonSerializerOptions writeOptions = new JsonSerializerOptions
 		{
 			IncludeFields = true,
-			Converters = { new JsonStringEnumConverter() }
+			Converters = { new JsonStringEnumConverter(), new IPAddressConverter() }
 		};
 
 		private static UtahContext context;
@@ -44,6 +44,10 @@ namespace EngineeringSystem
 		private static List<ILoadable> services;
 
 		private static RuntimeLayer runtimeLayer;
+
+		private static readonly Queue<string> lines = new Queue<string>();
+
+		private static bool inputEnded;
 
 		public static int Main(string[] args)
 		{
@@ -58,6 +62,7 @@ namespace EngineeringSystem
 			}
 			Console.WriteLine("loaded: " + string.Join(", ", services.Select(service => service.GetType().Name)));
 
+			new Thread(ReadInput) { IsBackground = true }.Start();
 			int failed = 0;
 			try
 			{
@@ -67,7 +72,7 @@ namespace EngineeringSystem
 				}
 				else
 				{
-					for (string line = Console.ReadLine(); line != null; line = Console.ReadLine())
+					for (string line = NextLine(); line != null; line = NextLine())
 					{
 						string[] words = Split(line);
 						if (words.Length > 0)
@@ -81,8 +86,16 @@ namespace EngineeringSystem
 			{
 				foreach (ILoadable service in services)
 				{
-					service.PreDetach(false);
-					service.Detach();
+					try
+					{
+						service.PreDetach(false);
+						service.Detach();
+					}
+					catch (Exception ex)
+					{
+						// TransferService releases the TransferTool server as a COM object, which this platform refuses
+						Console.WriteLine($"detach: {service.GetType().Name}: {ex.Message}");
+					}
 				}
 				runtimeLayer?.Dispose();
 			}
@@ -213,10 +226,63 @@ namespace EngineeringSystem
 			{
 				Console.WriteLine("result: " + Show(result));
 			}
-			// a job that runs on after the call reports its end through TransferServiceFinished
-			if (target is ITransferStatus && result is TransferResults.TransferOk && !finished.Wait(FinishedTimeout))
+			// a job that runs on after the call reports its end through TransferServiceFinished (FileTransfer copies before it
+			// returns and reports none); meanwhile a line "<Service> Cancel" cancels it
+			if (target is ITransferStatus && method.ReturnType == typeof(TransferResults) && result is TransferResults.TransferOk && method.Name != nameof(ITransferService.FileTransfer))
 			{
-				Console.WriteLine($"no finished event within {FinishedTimeout}");
+				DateTime end = DateTime.Now + FinishedTimeout;
+				while (!finished.Wait(100))
+				{
+					string cancel = null;
+					lock (lines)
+					{
+						if (lines.Count > 0 && Split(lines.Peek()) is [_, "Cancel"])
+						{
+							cancel = lines.Dequeue();
+						}
+					}
+					if (cancel != null)
+					{
+						Run(Split(cancel));
+					}
+					else if (DateTime.Now > end)
+					{
+						Console.WriteLine($"no finished event within {FinishedTimeout}");
+						break;
+					}
+				}
+			}
+		}
+
+		private static void ReadInput()
+		{
+			for (string line = Console.ReadLine(); line != null; line = Console.ReadLine())
+			{
+				lock (lines)
+				{
+					lines.Enqueue(line);
+					Monitor.PulseAll(lines);
+				}
+			}
+			lock (lines)
+			{
+				inputEnded = true;
+				Monitor.PulseAll(lines);
+			}
+		}
+
+		/// <summary>
+		/// The next line of standard input: the command line after the last, or the answer to a question.
+		/// </summary>
+		private static string NextLine()
+		{
+			lock (lines)
+			{
+				while (lines.Count == 0 && !inputEnded)
+				{
+					Monitor.Wait(lines);
+				}
+				return lines.Count > 0 ? lines.Dequeue() : null;
 			}
 		}
 
@@ -309,13 +375,26 @@ namespace EngineeringSystem
 			lock (console)
 			{
 				Print(name, prompt);
-				return Console.ReadLine();
+				return NextLine();
 			}
 		}
 
 		private static void Print(string name, string text)
 		{
 			Console.WriteLine($"[{name}] {text}");
+		}
+
+		private sealed class IPAddressConverter : JsonConverter<IPAddress>
+		{
+			public override IPAddress Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
+			{
+				return IPAddress.Parse(reader.GetString());
+			}
+
+			public override void Write(Utf8JsonWriter writer, IPAddress value, JsonSerializerOptions options)
+			{
+				writer.WriteStringValue(value.ToString());
+			}
 		}
 
 		/// <summary>

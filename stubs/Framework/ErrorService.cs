@@ -20,7 +20,8 @@ namespace Siemens.Welrator.Hmi.Utah.SystemDiagnosis
 		{
 			lock (categories)
 			{
-				int category = categories.Count + 1;
+				// the host's category numbers stay clear of the small numbers that services start with
+				int category = categories.Count + 100;
 				categories[category] = name.ToString();
 				return category;
 			}

@@ -17,9 +17,9 @@ namespace Siemens.Welrator.Hmi.Utah.Framework
 		public static IServiceProvider SnapinContext { get; set; }
 
 		/// <summary>
-		/// Port of the TransferTool server; setting TRANSFERTOOL_PORT overrides it.
+		/// Port of the TransferTool server.
 		/// </summary>
-		public static int TransferServerPort { get; set; } = int.TryParse(Environment.GetEnvironmentVariable("TRANSFERTOOL_PORT"), out int port) ? port : 2308;
+		public static int TransferServerPort { get; set; } = 2308;
 
 		public static ResourceManager CachedResourceManager(Type resourceAnchor)
 		{

@@ -41,12 +41,6 @@ namespace Transfer.Tests
 		private readonly Queue<string> inputs = new Queue<string>();
 		private int messageBoxAnswer = 1;
 
-		static TransferServiceTests()
-		{
-			// as the start's runtimeconfig sets it (Bitmap of SetBootScreen)
-			AppContext.SetSwitch("System.Drawing.EnableUnixSupport", true);
-		}
-
 		public TransferServiceTests()
 		{
 			Directory.CreateDirectory(Path.Combine(folder, "state"));

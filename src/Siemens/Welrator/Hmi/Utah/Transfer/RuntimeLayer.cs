@@ -451,6 +451,10 @@ public partial class RuntimeLayer : IDisposable
 								"WINCC_FLEXIBLE_SMART",
 								cancellationTokenSource.Token);
 						}
+						else
+						{
+							RuntimeFinishedEvent?.Invoke(ENTRCE_RESULT_EX.ENTRCE_CONNECTFAILED);
+						}
 					});
 			}
 			else
@@ -520,6 +524,10 @@ public partial class RuntimeLayer : IDisposable
 									"WINCC_FLEXIBLE_SMART",
 									cancellationTokenSource.Token);
 							}
+						}
+						else
+						{
+							RuntimeFinishedEvent?.Invoke(ENTRCE_RESULT_EX.ENTRCE_CONNECTFAILED);
 						}
 					});
 			}

@@ -634,7 +634,7 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
                         {
                             SetInfoText(resources.GetString("RequestCancelledByUser"));
                             TransferFinished(ENTRCE_RESULT_EX.ENTRCE_SUCCEEDED);
-                            bRet = TransferResults.Succeeded;
+                            res = true;
                         }
                     }
                 }

@@ -650,7 +650,7 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
             currentTransferEntry = null;
             wrongOsVersionMessage = null;
 
-            if (success && (currentAction == TransferAction.Transfer))
+            if (success && (currentAction == TransferAction.Transfer) && (lastTransferResult == ENTRCE_RESULT_EX.ENTRCE_SUCCEEDED))
             {
                 MultiLanguageString message =
                     new MultiLanguageString(

@@ -176,6 +176,7 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
         {
             // Clean-up
             CleanUp();
+            runtimeLayer?.Dispose();
         }
 
         public void PostAttach()
