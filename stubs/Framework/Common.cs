@@ -3,7 +3,6 @@ namespace Siemens.Welrator.Hmi.Utah.Common
 {
 	public enum MessageBoxButtons
 	{
-		OK = 0,
 		OKCancel = 1
 	}
 

@@ -52,8 +52,7 @@ namespace Siemens.Welrator.Hmi.Utah.Framework
 
 	public enum UtahMessageBoxButtons
 	{
-		OK = 0,
-		OKCancel = 1
+		OK = 0
 	}
 
 	public enum UtahMessageBoxIcon
@@ -63,13 +62,11 @@ namespace Siemens.Welrator.Hmi.Utah.Framework
 
 	public enum UtahMessageBoxDefaultButton
 	{
-		button1 = 0,
 		button2 = 0x100
 	}
 
 	public enum UtahMessageBoxResult
 	{
-		IDOK = 1,
-		IDCANCEL = 2
+		IDOK = 1
 	}
 }
