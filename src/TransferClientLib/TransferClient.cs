@@ -1167,10 +1167,18 @@ namespace TransferClientLib
 				var jsonString = System.Text.Json.JsonSerializer.Serialize(loginModel);
 				var httpContent = new StringContent(jsonString, System.Text.Encoding.UTF8, "application/json");
 
-				using var cts = new CancellationTokenSource(TimeSpan.FromMilliseconds(CANCELLATION_EVENT_TIMEOUT));
-				using HttpResponseMessage httpResponse = await httpClient?.PostAsync(url, httpContent, cts.Token);
-				loginResult.ResponseMessage = await httpResponse.Content.ReadAsStringAsync();
-				loginResult.Status = (HttpStatusCodeEX)httpResponse.StatusCode;
+				try
+				{
+					using var cts = new CancellationTokenSource(TimeSpan.FromMilliseconds(CANCELLATION_EVENT_TIMEOUT));
+					using HttpResponseMessage httpResponse = await httpClient?.PostAsync(url, httpContent, cts.Token);
+					loginResult.ResponseMessage = await httpResponse.Content.ReadAsStringAsync();
+					loginResult.Status = (HttpStatusCodeEX)httpResponse.StatusCode;
+				}
+				catch (System.Exception ex)
+				{
+					LogHelper.WriteLog("httpClient request excepition, url: " + url + "\r\nMessage: " + ex.ToString());
+					loginResult.Status = ex is HttpRequestException ? HttpStatusCodeEX.HttpRequestException : HttpStatusCodeEX.ExpectationFailed;
+				}
 			}
 			return loginResult;
 		}
@@ -1221,7 +1229,10 @@ namespace TransferClientLib
 					Progress progress = new Progress();
 					progress = System.Text.Json.JsonSerializer.Deserialize<Progress>(taskResult.ResponseMessage, jsonSerializerOptions);
 					taskResult.ResponseMessage = string.Empty;
-					await PerformLoginAsync(url, progress);
+					if (await PerformLoginAsync(url, progress) == MessageCodes.LOGIN_SUCCESSFUL)
+					{
+						taskResult = await taskFactory();
+					}
 				}
 			}
 			//证书无效
