@@ -97,6 +97,7 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
                 
                 TransferService.WriteLog("Creating database backup: " + backupPath);
                        
+                bCancelled = false;
                 BackupDb(backupPath);
 
                 string backup = Path.Combine(Path.GetTempPath(), "dbBackup.hmb");
@@ -118,6 +119,7 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
                 catch (Exception ex)
                 {
                     Siemens.Welrator.Hmi.Utah.SystemDiagnosis.ErrorService.AddMessageToLogFile(this,ex);
+                    throw;
                 }
 
                 statusMessage = rm.GetString("ZipBackup");
@@ -130,7 +132,6 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
                     // pre-caution in case the event OnProcessEndEventHandler is never triggered...
                     bZipFinished = false;
                     bTimeout = false;
-                    bCancelled = false;
                     zipHelper.OnProcessEndEventHandler += new ZipHelper.ProcessEndEventHandler(ProcessExitedEventHandler);
                     zipHelper.ZipFileNameAndPath = zipTargetName;
                     
@@ -214,6 +215,7 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
             }
             catch (Exception ex)
             {
+                bBackupRunning = false;
                 errorMessage += ex.Message;
                 ErrorService.AddMessage(this, OutputChannels.StatusBar, 0, //messageId
                         MessageLevels.Default, errorMessage, null, ex, null, //moreInformation
@@ -247,6 +249,7 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
                 }
                 else
                 {
+                    bZipFinished = true;
                     HandleError(e);
                 }
              }
@@ -285,7 +288,7 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
 
         private void HandleError(string failedProcess, ExitCode exitCode, string message)
         {
-            ProcessEndEventArgs args = new ProcessEndEventArgs(failedProcess, ExitCode.Failed, message);
+            ProcessEndEventArgs args = new ProcessEndEventArgs(failedProcess, ExitCode.Failed);
             HandleError(args);
         }
 

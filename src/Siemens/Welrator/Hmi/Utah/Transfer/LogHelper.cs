@@ -24,8 +24,9 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
                     bool RecreateFile = false;
                     using (StreamReader sr = new StreamReader(LogFile, true))
                     {
+                        sr.Peek(); // the encoding is detected at the first read
                         Encoding encoding = sr.CurrentEncoding;
-                        if ((encoding == Encoding.Default) || (encoding == Encoding.ASCII)) // ascii? -> old file
+                        if (encoding != Encoding.Unicode) // no Unicode mark? -> old file
                         {
                             RecreateFile = true;
                         }

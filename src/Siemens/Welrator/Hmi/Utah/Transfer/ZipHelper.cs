@@ -73,6 +73,7 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
 			{
 				// try a few times if PDL file open (e.g. runtime export), if faild zip fails
 				Exception fileExccess = null;
+				int tries = 0;
 				do
 				{
 					FileStream fileTest = null;
@@ -94,7 +95,7 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
                             fileTest.Close();
 						}
 					}
-				} while(fileExccess != null);
+				} while(fileExccess != null && ++tries < 10);
                 LogHelper.WriteLog("Zip " + sourceFileNameAndPath);
 				sourceFileNameAndPath = ValidateSourceFileName(sourceFileNameAndPath);
 				StringBuilder args = new StringBuilder();
@@ -168,6 +169,7 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
 					if(File.Exists(ZipFileNameAndPath))
 					{
 						Exception fileExccess = null;
+						int tries = 0;
 						do
 						{
 							FileStream fileTest = null;
@@ -189,7 +191,7 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
 									fileTest.Close();
 								}
 							}
-						} while(fileExccess != null);
+						} while(fileExccess != null && ++tries < 10);
 					}
 
 					File.SetAttributes(ZipFileNameAndPath, FileAttributes.Normal);
@@ -331,6 +333,8 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
                 {
                     if (this.processName == "Unzip" || this.processName == "Rlog")
                     {
+                        // read the output before waiting, else a full pipe blocks the process
+                        this.processStandardOutput = process.StandardOutput.ReadToEnd();
                         process.WaitForExit();
                         if (process.HasExited)
                         {
@@ -446,10 +450,10 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
                         {
                             processError = GetProcessOutput(process, false);
                         }
+                        this.retCode = ExitCode.Failed;
                         break;
                 }
                 LogHelper.WriteLog("ZIP returned " + processError);
-				this.retCode = ExitCode.Failed;
 				throw new Exception(processError);
 			}
 
