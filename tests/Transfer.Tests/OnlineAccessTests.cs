@@ -74,6 +74,29 @@ namespace Transfer.Tests
 		}
 
 		[Fact]
+		public void ScanReadsShortClientIdsAndPlainFirmwareVersions()
+		{
+			UseNetwork("""
+				{ "Nic": "TCP/IP -> lo", "Stations": [
+				  { "TypeOfStation": "Smart HMI", "Mac": "02-00-00-00-00-03", "Ip": "127.0.0.3", "SubnetMask": "255.0.0.0", "Gateway": "0.0.0.0", "Name": "smart700iev3", "Dhcp": true,
+				    "DhcpClientId": "Siemens,Smart HMI,Smart700IEV3" },
+				  { "TypeOfStation": "Smart HMI", "Mac": "02-00-00-00-00-05", "Ip": "127.0.0.2", "SubnetMask": "255.0.0.0", "Gateway": "0.0.0.0", "Name": "smart1000ie", "Dns": "127.0.0.53", "Dhcp": false,
+				    "DhcpClientId": "Siemens,Smart HMI,Smart1000IEV5,6AV0000-0SP00-0AX5,1.0,5.0.0.0,SV-000000-SP000005" } ] }
+				""");
+			Connect();
+
+			List<Hashtable> devices = service.GetLifeLists();
+
+			// a client id with fewer than seven parts keeps the station in the list
+			Assert.Equal("smart700iev3", Station(devices, "02-00-00-00-00-03")["Station_Name"]);
+			// a firmware version without "_build" is read as it is, so the V5 name field is split
+			Hashtable v5 = Station(devices, V5Mac);
+			Assert.Equal("5.0.0.0", v5["FW_Version"]);
+			Assert.Equal("smart1000ie", v5["Station_Name"]);
+			Assert.Equal("127.0.0.53", v5["Local_DNSAddress"]);
+		}
+
+		[Fact]
 		public async Task AdvancedInformationOfOneDeviceComesOverSnmp()
 		{
 			DeviceInfo info = await PanelInfo();

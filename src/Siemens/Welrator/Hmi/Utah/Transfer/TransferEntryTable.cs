@@ -131,8 +131,8 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
 
             if (localNetworkinterface != null)
             {
-                var mc = new ManagementClass("Win32_NetworkAdapterConfiguration");
-                var instances = mc.GetInstances();
+                using var mc = new ManagementClass("Win32_NetworkAdapterConfiguration");
+                using var instances = mc.GetInstances();
                 
                 foreach (ManagementObject mo in instances)
                 {
@@ -165,6 +165,7 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
 
             if (setIPs.Count != 0 && setMasks.Count != 0)
             {
+                physicalNetworkDevice.Get();
                 var currIPAddresses = new List<string>(physicalNetworkDevice["IPAddress"] as string[]);
                 var currIPMasks = new List<string>(physicalNetworkDevice["IPSubnet"] as string[]);
 
@@ -294,7 +295,8 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
                         var ips = new List<string>() { nextAddress };
                         var masks = new List<string>() { mask };
 
-                        if (SetVirtualAddress(ips, masks))
+                        addable = SetVirtualAddress(ips, masks);
+                        if (addable)
                         {
                             var pingRetStatus = IPStatus.TimedOut;
                             
@@ -339,7 +341,7 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
         
         private IPStatus SendPingPacket(string selectedIP)
         {
-            var pingSender = new Ping();
+            using var pingSender = new Ping();
 
             var data = "";
             var buffer = Encoding.ASCII.GetBytes(data);

@@ -168,6 +168,10 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
             {
                 ErrorService.AddMessage(this, OutputChannels.EngineeringStatus, (uint)MessageClasses.EngineeringData, MessageLevels.Error, string.Empty, string.Empty, ex, string.Empty);
             }
+            finally
+            {
+                Marshal.FreeHGlobal(to.device_str);
+            }
             return ((s7DosHandle == 0)) ? S7DosError.NoError : S7DosError.SetConnectionFailed;
 
         }
@@ -291,7 +295,7 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
                     bool flag = GetIeParams(node, dictionary);
                     if (flag)
                     {
-                        if (dictionary[DEVICE_TYPE] != null && IsV5Device(dictionary[DEVICE_TYPE].ToString(), dictionary[FW_VERSION].ToString()))
+                        if (dictionary[DEVICE_TYPE] != null && IsV5Device(dictionary[DEVICE_TYPE].ToString(), dictionary[FW_VERSION].ToString()) && node.LengthName >= 5)
                         {
                             //Device smart v5.0.0.0 needs further work,
                             //because the v5.0 stationName is based on this specification {StationName.#.DNS}
@@ -390,7 +394,7 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
                         if (!string.IsNullOrEmpty(optionvalue1_str))
                         {
                             string[] parse_data = optionvalue1_str.Split(',');
-                            if (parse_data[0].Equals(TransferOnlineAccessService.COMPANY_NAME) && parse_data[1].Equals(DISPLAY_DEVICE_TYPE))
+                            if (parse_data.Length >= 7 && parse_data[0].Equals(TransferOnlineAccessService.COMPANY_NAME) && parse_data[1].Equals(DISPLAY_DEVICE_TYPE))
                             {
                                 device[FW_VERSION] = FormatFWVersionStr(parse_data[5]);
                                 device[DEVICE_TYPE] = FormatDeviceTypeStr(parse_data[2]);
@@ -517,9 +521,9 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
                 S7DosStruct.DHCPSTRUCT dhcpStruct = new S7DosStruct.DHCPSTRUCT();
                 s7IE_REQ_SetIeParams.LengthOfDhcpStruct = (ushort)Marshal.SizeOf(dhcpStruct);
 
-                byte[] dnsByte = System.Text.Encoding.Default.GetBytes(input_dns);
+                byte[] dnsByte = System.Text.Encoding.Default.GetBytes(input_dns ?? string.Empty);
                 //there's no meaning for devices below v5.0.0.0, so there will throw an exception of index out of range...
-                if (dnsByte.Length > 250)
+                if (dnsByte.Length == 0 || dnsByte.Length > 250)
                 {
                     return S7DosError.SetIpFailed;
                 }
@@ -582,6 +586,10 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
                 if (IsV5Device(device.DeviceType, device.FWVersion))
                 {
                     string dns = input_dns ?? device.LocalDNSAddress.ToString();
+                    if (dns.Length == 0)
+                    {
+                        return S7DosError.SetStationNameFailed;
+                    }
                     byte[] dnsBytes = GetByteArray(dns);
                     stationName = stationName + "#";
                     //Write V5 stationName bytes
@@ -689,7 +697,7 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
         public IPStatus Connection(IPAddress selectedIP)
         {
             IPStatus status = IPStatus.TimedOut;
-            Ping newPing = new Ping();
+            using Ping newPing = new Ping();
 
             try
             {
@@ -730,7 +738,7 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
         {
             return await Task.Run(() =>
             {
-                Ping newPing = new Ping();
+                using Ping newPing = new Ping();
                 return newPing.Send(selectedIP, 2000).Status;
             });
         }
@@ -814,6 +822,7 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
             int deviceCount = deviceOnlineAccesses.Count;
             if (deviceCount > 0)
             {
+                this.sendCancelTokenSource?.Dispose();
                 this.sendCancelTokenSource = new CancellationTokenSource(Math.Min((TransferOnlineAccessService.SEND_TIME_OUT_SPAN * deviceCount), TransferOnlineAccessService.MAX_TIME_OUT_SPAN));
 
                 //UDP packets producer
@@ -1011,9 +1020,9 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
         private string FormatFWVersionStr(string oriStr)
         {
             string formatedStr = string.Empty;
-            if (oriStr.Contains("_", StringComparison.CurrentCulture))
+            if (!string.IsNullOrEmpty(oriStr))
             {
-                string fwUpdateStr = oriStr.Remove(oriStr.IndexOf("_"));
+                string fwUpdateStr = oriStr.Contains("_", StringComparison.CurrentCulture) ? oriStr.Remove(oriStr.IndexOf("_")) : oriStr;
                 string[] fwUpdateStrArray = fwUpdateStr.Split('.');
                 foreach (string version_str in fwUpdateStrArray)
                 {
