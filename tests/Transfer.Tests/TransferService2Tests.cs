@@ -111,6 +111,26 @@ namespace Transfer.Tests
 		}
 
 		[Fact]
+		public async Task DownloadToAnotherDeviceTypeEndsWhenTheReleaseIsNoVersion()
+		{
+			string release = (await TransferClient.Instance.GetDeviceInformationAsync(Ip)).Item2.ReleaseNumber;
+			try
+			{
+				// the panel reports its release as "V04.00.02.00"; the loaded service hears the end of that update too
+				Assert.True(await TransferClient.Instance.UploadFirmwareAsync(Ip, Image("firmware", DeviceName, "V04.00.02.00", new byte[16]), false));
+				Assert.True(Finished());
+
+				Assert.Equal(TransferResults.TransferOk, service.Transfer(Device("Smart 1000 IE V4", Ip), Image("project", DeviceName, "4.0.1.0", new byte[16]), string.Empty));
+
+				Assert.False(Finished());
+			}
+			finally
+			{
+				await TransferClient.Instance.UploadFirmwareAsync(Ip, Image("firmware", DeviceName, release, new byte[16]), false);
+			}
+		}
+
+		[Fact]
 		public void BackupWritesTheArchiveAndRefusesWrongSettings()
 		{
 			string file = Path.Combine(Directory.CreateTempSubdirectory("backup-").FullName, "recipes.psb");
@@ -341,7 +361,7 @@ namespace Transfer.Tests
 		[Fact]
 		public void CheckVersionAndFileTransferRunLocally()
 		{
-			service2.CheckVersion(Device(DeviceName, Ip));
+			Assert.Equal(TransferResults.TransferOk, service2.CheckVersion(Device(DeviceName, Ip)));
 			Assert.True(Finished());
 			Assert.Equal([(short)50, (short)100], progress);
 

@@ -131,7 +131,7 @@ public partial class RuntimeLayer : IDisposable
 						}
 						else if (task.IsCanceled)
 						{
-							if (task.IsCompleted)
+							if (!IsCancelled())
 							{
 								RuntimeFinishedEvent?.Invoke(ENTRCE_RESULT_EX.ENTRCE_CONNECTFAILED);
 							}
@@ -157,7 +157,7 @@ public partial class RuntimeLayer : IDisposable
 									{
 										RuntimeFinishedEvent?.Invoke(ENTRCE_RESULT_EX.ENTRCE_TGTWRONGSWVERSION);
 									}
-									else if (RenewCancellationToken())
+									else if (!IsCancelled() && RenewCancellationToken())
 									{
 										await TransferClient.Instance.UploadProjectAsync(
 											ip,
@@ -194,6 +194,10 @@ public partial class RuntimeLayer : IDisposable
 										RuntimeFinishedEvent?.Invoke(ENTRCE_RESULT_EX.ENTRCE_DEVICETYPEDOESNOTMATCH);
 									}
 								}
+								else
+								{
+									RuntimeFinishedEvent?.Invoke(ENTRCE_RESULT_EX.ENTRCE_DEVICETYPEDOESNOTMATCH);
+								}
 							}
 						}
 						else
@@ -218,13 +222,19 @@ public partial class RuntimeLayer : IDisposable
 								RuntimeFinishedEvent?.Invoke(ENTRCE_RESULT_EX.ENTRCE_CONNECTFAILED);
 							}
 						}
-					});
+					}).Unwrap();
 			}
 			else
 			{
 				RuntimeFinishedEvent?.Invoke(ENTRCE_RESULT_EX.ENTRCE_CONNECTFAILED);
 			}
 		});
+
+		task.ContinueWith((failed) =>
+		{
+			LogHelper.LogException(this, failed.Exception);
+			RuntimeFinishedEvent?.Invoke(ENTRCE_RESULT_EX.ENTRCE_FAILED);
+		}, TaskContinuationOptions.OnlyOnFaulted);
 
 		return task != null;
 	}
@@ -351,7 +361,7 @@ public partial class RuntimeLayer : IDisposable
 						}
 						else if (task.IsCanceled)
 						{
-							if (task.IsCompleted)
+							if (!IsCancelled())
 							{
 								RuntimeFinishedEvent?.Invoke(ENTRCE_RESULT_EX.ENTRCE_CONNECTFAILED);
 							}
@@ -376,7 +386,7 @@ public partial class RuntimeLayer : IDisposable
 									RuntimeMessageBoxEvent?.Invoke(info, "", 0, 260, 0);
 									RuntimeFinishedEvent?.Invoke(ENTRCE_RESULT_EX.ENTRCE_FAILED);
 								}
-								else if (RenewCancellationToken())
+								else if (!IsCancelled() && RenewCancellationToken())
 								{
 									await TransferClient.Instance.UploadFirmwareAsync(
 										ip,
@@ -396,13 +406,19 @@ public partial class RuntimeLayer : IDisposable
 						{
 							RuntimeFinishedEvent?.Invoke(ENTRCE_RESULT_EX.ENTRCE_CONNECTFAILED);
 						}
-					});
+					}).Unwrap();
 			}
 			else
 			{
 				RuntimeFinishedEvent?.Invoke(ENTRCE_RESULT_EX.ENTRCE_CONNECTFAILED);
 			}
 		});
+
+		task.ContinueWith((failed) =>
+		{
+			LogHelper.LogException(this, failed.Exception);
+			RuntimeFinishedEvent?.Invoke(ENTRCE_RESULT_EX.ENTRCE_FAILED);
+		}, TaskContinuationOptions.OnlyOnFaulted);
 
 		return task != null;
 	}
@@ -433,7 +449,7 @@ public partial class RuntimeLayer : IDisposable
 						}
 						else if (task.IsCanceled)
 						{
-							if (task.IsCompleted)
+							if (!IsCancelled())
 							{
 								RuntimeFinishedEvent?.Invoke(ENTRCE_RESULT_EX.ENTRCE_CONNECTFAILED);
 							}
@@ -442,7 +458,7 @@ public partial class RuntimeLayer : IDisposable
 								RuntimeFinishedEvent?.Invoke(ENTRCE_RESULT_EX.ENTRCE_ABORTBYUSER);
 							}
 						}
-						else if (task.Result.Item1 && RenewCancellationToken())
+						else if (task.Result.Item1 && !IsCancelled() && RenewCancellationToken())
 						{
 							await TransferClient.Instance.GetBackupFileAsync(
 								ip,
@@ -455,13 +471,19 @@ public partial class RuntimeLayer : IDisposable
 						{
 							RuntimeFinishedEvent?.Invoke(ENTRCE_RESULT_EX.ENTRCE_CONNECTFAILED);
 						}
-					});
+					}).Unwrap();
 			}
 			else
 			{
 				RuntimeFinishedEvent?.Invoke(ENTRCE_RESULT_EX.ENTRCE_CONNECTFAILED);
 			}
 		});
+
+		task.ContinueWith((failed) =>
+		{
+			LogHelper.LogException(this, failed.Exception);
+			RuntimeFinishedEvent?.Invoke(ENTRCE_RESULT_EX.ENTRCE_FAILED);
+		}, TaskContinuationOptions.OnlyOnFaulted);
 
 		return task != null;
 	}
@@ -490,7 +512,7 @@ public partial class RuntimeLayer : IDisposable
 						}
 						else if (task.IsCanceled)
 						{
-							if (task.IsCompleted)
+							if (!IsCancelled())
 							{
 								RuntimeFinishedEvent?.Invoke(ENTRCE_RESULT_EX.ENTRCE_CONNECTFAILED);
 							}
@@ -529,13 +551,19 @@ public partial class RuntimeLayer : IDisposable
 						{
 							RuntimeFinishedEvent?.Invoke(ENTRCE_RESULT_EX.ENTRCE_CONNECTFAILED);
 						}
-					});
+					}).Unwrap();
 			}
 			else
 			{
 				RuntimeFinishedEvent?.Invoke(ENTRCE_RESULT_EX.ENTRCE_CONNECTFAILED);
 			}
 		});
+
+		task.ContinueWith((failed) =>
+		{
+			LogHelper.LogException(this, failed.Exception);
+			RuntimeFinishedEvent?.Invoke(ENTRCE_RESULT_EX.ENTRCE_FAILED);
+		}, TaskContinuationOptions.OnlyOnFaulted);
 
 		return task != null;
 	}
@@ -737,6 +765,7 @@ public partial class RuntimeLayer : IDisposable
 	{
 		UnbindEvents();
 		cancellationTokenSource?.Dispose();
+		queryStatusEvent.Dispose();
 	}
 
 

@@ -576,6 +576,7 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
                                     {
                                         Directory.CreateDirectory(tempZipName);
                                     }
+                                    (tempDirectoriesToDelete ??= new List<string>()).Add(tempZipName);
                                     String headerlessFileName = Path.Combine(tempZipName, Path.ChangeExtension(Path.GetRandomFileName(), "psb"));
                                     String tempEpjFileName = Path.Combine(tempZipName, Path.ChangeExtension(Path.GetRandomFileName(), TR_TRANSFER_PROJECT_ZIP_EXTN_NAME));
 
@@ -731,8 +732,8 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
         {
             
             RegisterCategories();
-            ErrorService.ClearCategory(currentCategory);
             currentCategory = categoryOnlineSettings;
+            ErrorService.ClearCategory(currentCategory);
             errorMessagePrinted = false;
             bCancelled = false;
 
@@ -779,8 +780,8 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
         {
 
             RegisterCategories();
-            ErrorService.ClearCategory(currentCategory);
             currentCategory = categoryOnlineSettings;
+            ErrorService.ClearCategory(currentCategory);
             errorMessagePrinted = false;
             bCancelled = false;
 

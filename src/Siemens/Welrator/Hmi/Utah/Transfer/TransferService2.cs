@@ -424,7 +424,7 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
 
         public TransferResults CheckVersion(IHmiDevice device)
         {
-            TransferResults retVal = TransferResults.TransferFailed;
+            TransferResults retVal = TransferResults.TransferOk;
             lastTransferResult = ENTRCE_RESULT_EX.ENTRCE_SUCCEEDED;
 
             errorMessagePrinted = false;
@@ -612,8 +612,8 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
             string hostName)
         {
             RegisterCategories();
-            ErrorService.ClearCategory(currentCategory);
             currentCategory = categoryOnlineSettings;
+            ErrorService.ClearCategory(currentCategory);
 
             errorMessagePrinted = false;
             bCancelled = false;
@@ -663,8 +663,8 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
         public async Task<(TransferResults, bool)> GetRemotePasswordState(string transferSettings, string hostName)
         {
             RegisterCategories();
-            ErrorService.ClearCategory(currentCategory);
             currentCategory = categoryOnlineSettings;
+            ErrorService.ClearCategory(currentCategory);
 
             errorMessagePrinted = false;
             bCancelled = false;
