@@ -345,6 +345,7 @@ namespace TransferToolLib
 			CheckDeviceType(panel, deviceType);
 			Dictionary<string, string> header = ReadImageHeader(image) ?? throw new ResultException(ENTRCE_RESULT.PROJECT_FILE_FAULTY, "No image file: " + image);
 			CheckDeviceType(panel, header.GetValueOrDefault("DeviceType"));
+			string version = header.GetValueOrDefault("Version") ?? throw new ResultException(ENTRCE_RESULT.WRONG_OS_VERSION_INFO, "No version in image " + Path.GetFileName(image));
 			if (confirm)
 			{
 				Confirm("@ResID?CategoryOSUpdate");
@@ -354,7 +355,7 @@ namespace TransferToolLib
 			{
 				Step(token, progress, null);
 			}
-			panel.ImageVersion = header.GetValueOrDefault("Version") ?? panel.ImageVersion;
+			panel.ImageVersion = version;
 			Step(token, 100, null);
 			return ENTRCE_RESULT.NO_ERROR;
 		}

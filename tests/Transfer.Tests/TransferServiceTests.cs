@@ -295,6 +295,24 @@ namespace Transfer.Tests
 		}
 
 		[Fact]
+		public void AnImageWithoutVersionFinishesWhereNoMessageBoxHandlerIsSubscribed()
+		{
+			// 0x030C0000 (no version in the image) asks the host's message box, which a caller need not subscribe
+			var other = new TransferService();
+			other.Attach(Program.CreateContext());
+			other.PostAttach();
+			var otherFinished = new BlockingCollection<bool>();
+			other.TransferServiceFinished += success => otherFinished.Add(success);
+			string image = Path.Combine(folder, "noversion.img");
+			File.WriteAllText(image, "DeviceType=Smart 700 IE V4\n\nimage data");
+
+			Assert.Equal(TransferResults.Success, other.OSUpdate(DeviceType, Link, image, string.Empty));
+
+			Assert.True(otherFinished.TryTake(out bool succeeded, TimeSpan.FromSeconds(10)), "no finished event");
+			Assert.False(succeeded);
+		}
+
+		[Fact]
 		public void CancelStopsTheRunningCommand()
 		{
 			messageBoxAnswer = 2;

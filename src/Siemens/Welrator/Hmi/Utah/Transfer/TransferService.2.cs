@@ -39,6 +39,7 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
 
 			string devType = String.Empty;
 			string param1 = String.Empty;
+			bool bRestarted = false;
 			while (true)
 			{
 				try
@@ -179,8 +180,9 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
 					TransferErrorHandler(exceptionMessage);
 					ResetTransferServer();
 					CreateTransferServer();
-					if (transferServer != null)
+					if ((transferServer != null) && !bRestarted)
 					{
+						bRestarted = true;
 						continue;
 					}
 				}
@@ -466,6 +468,7 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
 						System.Net.NetworkInformation.Ping pingSender = new System.Net.NetworkInformation.Ping();
 						System.Net.IPAddress address = System.Net.IPAddress.Parse(myDevLinkParam);
 						System.Net.NetworkInformation.PingReply reply = await pingSender.SendPingAsync(address);
+						pingSender.Dispose();
 						if (reply.Status != System.Net.NetworkInformation.IPStatus.Success)
 						{
 							lastTransferResult = ENTRCE_RESULT.UnknownToolError;
@@ -685,6 +688,7 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
                         System.Net.NetworkInformation.Ping pingSender = new System.Net.NetworkInformation.Ping();
                         System.Net.IPAddress address = System.Net.IPAddress.Parse(myDevLinkParam);
                         System.Net.NetworkInformation.PingReply reply = await pingSender.SendPingAsync(address);
+                        pingSender.Dispose();
                         if (reply.Status != System.Net.NetworkInformation.IPStatus.Success)
                         {
                             lastTransferResult = ENTRCE_RESULT.UnknownToolError;

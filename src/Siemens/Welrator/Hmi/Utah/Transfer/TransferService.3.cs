@@ -43,11 +43,12 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
                 {
                     for (bool bRestarted = false; ;)
                     {
+                        string tempFolder = null;
                         try
                         {
                             // Get the user temp path
                             string userTempPath = System.IO.Path.GetTempPath();
-                            string tempFolder = System.IO.Path.Combine(
+                            tempFolder = System.IO.Path.Combine(
                                 userTempPath, "{" + Guid.NewGuid().ToString() + "}");
 
                             if (!System.IO.Directory.Exists(tempFolder))
@@ -79,6 +80,7 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
                             else
                             {
                                 lastTransferResult = this.transferServer.GetLastError();
+                                CleanPackNGoTempFiles(tempFolder);
                             }
                             currentAction = saveAction;
 
@@ -89,6 +91,7 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
                         catch (ExternalException ex)
                         {
                             LogHelper.LogException(this, ex);
+                            CleanPackNGoTempFiles(tempFolder);
                             if (!bRestarted)
                             {
                                 // Drop reference and create new transfer server
@@ -106,6 +109,7 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
                         catch (Exception ex)
                         {
                             LogHelper.LogException(this, ex);
+                            CleanPackNGoTempFiles(tempFolder);
                             return (TransferResults.FAULTED, string.Empty);
                         }
                     }
@@ -154,7 +158,8 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
                     {
                         try
                         {
-                            // Write the bitmap as PCX
+                            // Write the bitmap as PCX into the temp folder (the finally of a retried try has removed it)
+                            System.IO.Directory.CreateDirectory(tempFolder);
                             string saveBootScreenName = System.IO.Path.Combine(tempFolder, bootScreenName);
                             PcxConverter.Write(sourceBitmap, saveBootScreenName);
                             string saveFilePathName = saveBootScreenName.Replace("\\", "\\/");
@@ -684,7 +689,10 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
                                 for (int i = 0; i < sFilePath.Length && i < userTempPath.Length; i++)
                                 {
                                     if (sFilePath[i] != userTempPath[i])
+                                    {
                                         foundedChar = userTempPath[i];
+                                        break;
+                                    }
                                 }
 
                                 StringBuilder strBld = new StringBuilder();

@@ -271,7 +271,7 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
                         break;
 
                     case (ENTRCE_RESULT)51118080:
-                        TransferServiceMessageBox(string.Empty, string.Empty, (int)lastTransferResult, 1, 1);
+                        TransferServiceMessageBox?.Invoke(string.Empty, string.Empty, (int)lastTransferResult, 1, 1);
                         break;
 
                     case (ENTRCE_RESULT)50724864:

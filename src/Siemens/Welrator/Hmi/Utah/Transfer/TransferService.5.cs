@@ -45,7 +45,7 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
                         DeviceNameListEntry entry = en.Value as DeviceNameListEntry;
                         if((entry != null) && entry.InternalName.StartsWith(internalDeviceName))
                         {
-                            name = entry.OfficialName;
+                            name = entry.ProToolName;
                             break;
                         }
                     }

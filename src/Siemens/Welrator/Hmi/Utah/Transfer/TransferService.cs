@@ -342,6 +342,7 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
                     catch (Exception ex)
                     {
                         LogHelper.LogException(this, ex);
+                        throw;
                     }
 
                     if (smartServer)
@@ -359,6 +360,7 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
             catch (Exception ex)
             {
                 LogHelper.LogException(this, ex);
+                throw;
             }
             return newInfoFilePath;
         }
@@ -608,6 +610,7 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
                     catch (Exception ex)
                     {
                         LogHelper.LogException(this, ex);
+                        TransferErrorHandler(rm.GetString("TransferException"));
                         ResetTransferServer();
                         CreateTransferServer();
                     }
