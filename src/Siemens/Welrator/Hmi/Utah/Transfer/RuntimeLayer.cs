@@ -230,11 +230,7 @@ public partial class RuntimeLayer : IDisposable
 			}
 		});
 
-		task.ContinueWith((failed) =>
-		{
-			LogHelper.LogException(this, failed.Exception);
-			RuntimeFinishedEvent?.Invoke(ENTRCE_RESULT_EX.ENTRCE_FAILED);
-		}, TaskContinuationOptions.OnlyOnFaulted);
+		FinishOnFault(task);
 
 		return task != null;
 	}
@@ -414,11 +410,7 @@ public partial class RuntimeLayer : IDisposable
 			}
 		});
 
-		task.ContinueWith((failed) =>
-		{
-			LogHelper.LogException(this, failed.Exception);
-			RuntimeFinishedEvent?.Invoke(ENTRCE_RESULT_EX.ENTRCE_FAILED);
-		}, TaskContinuationOptions.OnlyOnFaulted);
+		FinishOnFault(task);
 
 		return task != null;
 	}
@@ -479,11 +471,7 @@ public partial class RuntimeLayer : IDisposable
 			}
 		});
 
-		task.ContinueWith((failed) =>
-		{
-			LogHelper.LogException(this, failed.Exception);
-			RuntimeFinishedEvent?.Invoke(ENTRCE_RESULT_EX.ENTRCE_FAILED);
-		}, TaskContinuationOptions.OnlyOnFaulted);
+		FinishOnFault(task);
 
 		return task != null;
 	}
@@ -559,11 +547,7 @@ public partial class RuntimeLayer : IDisposable
 			}
 		});
 
-		task.ContinueWith((failed) =>
-		{
-			LogHelper.LogException(this, failed.Exception);
-			RuntimeFinishedEvent?.Invoke(ENTRCE_RESULT_EX.ENTRCE_FAILED);
-		}, TaskContinuationOptions.OnlyOnFaulted);
+		FinishOnFault(task);
 
 		return task != null;
 	}
@@ -770,6 +754,15 @@ public partial class RuntimeLayer : IDisposable
 
 
 	/* methods - private */
+
+	private void FinishOnFault(Task task)
+	{
+		task.ContinueWith((failed) =>
+		{
+			LogHelper.LogException(this, failed.Exception);
+			RuntimeFinishedEvent?.Invoke(ENTRCE_RESULT_EX.ENTRCE_FAILED);
+		}, TaskContinuationOptions.OnlyOnFaulted);
+	}
 
 	private bool RenewCancellationToken()
 	{
