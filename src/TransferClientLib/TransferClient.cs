@@ -26,7 +26,7 @@ namespace TransferClientLib
 		private static TransferClient client;
 		private static readonly object lockObject = new object();
 		private readonly HttpClient httpClient;
-		private readonly System.Timers.Timer progressTimer = new System.Timers.Timer(50);
+		private readonly System.Timers.Timer progressTimer = new System.Timers.Timer(UPDATE_PROGRESS_INTERVAL);
 		/// <summary>
 		/// port
 		/// </summary>
@@ -232,7 +232,7 @@ namespace TransferClientLib
 				Progress progress = await GetProgressAsync(ip, progressId, cancellationToken, tryLogin: progressTimerRunning);
 				if (progress != null)
 				{
-					if (progress.Code > REQUEST_DELAY_INTERVAL && progress.Code < 1100)
+					if (progress.Code > (int)MessageCodes.OPERATION_IN_PROGRESS && progress.Code < 1100)
 					{
 						progressTimerRunning = true;
 						TransferInProgressEvent?.Invoke(this, new TransferInProgressEventArgs(progress.Code, progress.Message, progress.Percent));
@@ -404,15 +404,15 @@ namespace TransferClientLib
 			Progress progress;
 			if (downloadResult.Success)
 			{
-				progress = new Progress { Code = 1101, Percent = 100 };
+				progress = new Progress { Code = (int)MessageCodes.SUCCESSFUL, Percent = 100 };
 			}
 			else if (RequestCanceled || downloadResult.Status == HttpStatusCodeEX.RequestCanceled)
 			{
-				progress = new Progress { Code = 10006, Percent = 0 };
+				progress = new Progress { Code = (int)MessageCodes.BACKUP_CANCELLED, Percent = 0 };
 			}
 			else
 			{
-				progress = new Progress { Code = 10005, Percent = 0 };
+				progress = new Progress { Code = (int)MessageCodes.BACKUP_FAILED, Percent = 0 };
 			}
 			StopGettingProgress();
 			TransferInProgressEvent?.Invoke(this, new TransferInProgressEventArgs(progress.Code, progress.Message, progress.Percent));
@@ -451,11 +451,11 @@ namespace TransferClientLib
 			Progress progress;
 			if (uploadResult.Success)
 			{
-				progress = new Progress { Code = 1101, Percent = 100 };
+				progress = new Progress { Code = (int)MessageCodes.SUCCESSFUL, Percent = 100 };
 			}
 			else if (RequestCanceled || uploadResult.Status == HttpStatusCodeEX.RequestCanceled)
 			{
-				progress = new Progress { Code = 10007, Percent = 0 };
+				progress = new Progress { Code = (int)MessageCodes.DOWNLOAD_PROJECT_CANCELLED, Percent = 0 };
 			}
 			else
 			{
@@ -469,7 +469,7 @@ namespace TransferClientLib
 				}
 				catch
 				{
-					progress = new Progress { Code = 1208, Percent = 0 };
+					progress = new Progress { Code = (int)MessageCodes.DOWNLOAD_PROJECT_FAILED, Percent = 0 };
 				}
 			}
 			StopGettingProgress();
@@ -506,15 +506,15 @@ namespace TransferClientLib
 			Progress progress;
 			if (uploadResult.Success)
 			{
-				progress = new Progress { Code = 1102, Percent = 100 };
+				progress = new Progress { Code = (int)MessageCodes.SUCCESSFUL_REBOOT, Percent = 100 };
 			}
 			else if (RequestCanceled || uploadResult.Status == HttpStatusCodeEX.RequestCanceled)
 			{
-				progress = new Progress { Code = 10004, Percent = 0 };
+				progress = new Progress { Code = (int)MessageCodes.UPDATE_OS_CANCELLED, Percent = 0 };
 			}
 			else
 			{
-				progress = new Progress { Code = 1209, Percent = 0 };
+				progress = new Progress { Code = (int)MessageCodes.UPDATE_OS_FAILED, Percent = 0 };
 			}
 			StopGettingProgress();
 			TransferInProgressEvent?.Invoke(this, new TransferInProgressEventArgs(progress.Code, progress.Message, progress.Percent));
@@ -559,20 +559,20 @@ namespace TransferClientLib
 			{
 				if (restoreType == "fullbackup")
 				{
-					progress = new Progress { Code = 1105, Percent = 100 };
+					progress = new Progress { Code = (int)MessageCodes.RESTORED_SUCCESSFULLY, Percent = 100 };
 				}
 				else
 				{
-					progress = new Progress { Code = 1104, Percent = 100 };
+					progress = new Progress { Code = (int)MessageCodes.DATA_RESTORED_SUCCESSFULLY, Percent = 100 };
 				}
 			}
 			else if (RequestCanceled || uploadResult.Status == HttpStatusCodeEX.RequestCanceled)
 			{
-				progress = new Progress { Code = 10008, Percent = 0 };
+				progress = new Progress { Code = (int)MessageCodes.RESTORE_CANCELLED, Percent = 0 };
 			}
 			else
 			{
-				progress = new Progress { Code = 1212, Percent = 0 };
+				progress = new Progress { Code = (int)MessageCodes.RESTORE_FAILED, Percent = 0 };
 			}
 			StopGettingProgress();
 			TransferInProgressEvent?.Invoke(this, new TransferInProgressEventArgs(progress.Code, progress.Message, progress.Percent));
@@ -750,12 +750,12 @@ namespace TransferClientLib
 			});
 			if (result.Success)
 			{
-				TransferInProgressEvent?.Invoke(this, new TransferInProgressEventArgs(1107, "", PROGRESSBAR_UPDATE_DELAY_INTERVAL));
+				TransferInProgressEvent?.Invoke(this, new TransferInProgressEventArgs((int)MessageCodes.BACK_TRANSFER_SUCCESSFUL, "", 100));
 			}
 			else { 
 				if (result.Status == HttpStatusCodeEX.ExpectationFailed)
 				{
-					TransferInProgressEvent?.Invoke(this, new TransferInProgressEventArgs(11000, "", 0));
+					TransferInProgressEvent?.Invoke(this, new TransferInProgressEventArgs((int)MessageCodes.GET_PROJECT_SOURCE_FAILED, "", 0));
 				}
 				else
 				{
@@ -766,18 +766,18 @@ namespace TransferClientLib
 				try
 				{
 					var progress = JsonSerializer.Deserialize<Progress>(result.ResponseMessage, jsonSerializerOptions);
-					if (progress.Code == 1217)
+					if (progress.Code == (int)MessageCodes.NO_PROJECT_SOURCE)
 					{
-						TransferInProgressEvent?.Invoke(this, new TransferInProgressEventArgs(1217, "", 0));
+						TransferInProgressEvent?.Invoke(this, new TransferInProgressEventArgs((int)MessageCodes.NO_PROJECT_SOURCE, "", 0));
 					}
-					else if (progress.Code == 1200)
+					else if (progress.Code == (int)MessageCodes.TRANSFER_ERROR)
 					{
-						TransferInProgressEvent?.Invoke(this, new TransferInProgressEventArgs(1200, "", 0));
+						TransferInProgressEvent?.Invoke(this, new TransferInProgressEventArgs((int)MessageCodes.TRANSFER_ERROR, "", 0));
 					}
 				}
 				catch
 				{ 
-					TransferInProgressEvent?.Invoke(this, new TransferInProgressEventArgs(1200, "", 0));
+					TransferInProgressEvent?.Invoke(this, new TransferInProgressEventArgs((int)MessageCodes.TRANSFER_ERROR, "", 0));
 				}
 				}
 		}
@@ -1215,7 +1215,7 @@ namespace TransferClientLib
 			//大文件上传判断
 			else if (taskResult.Status == HttpStatusCodeEX.RequestEntityTooLarge)
 			{
-				TransferInProgressEvent?.Invoke(this, new TransferInProgressEventArgs(60000, "", 0));
+				TransferInProgressEvent?.Invoke(this, new TransferInProgressEventArgs((int)MessageCodes.REQUESTENTITYTOOLARGE, "", 0));
 			}
 			//TD权限判断
 			else if (taskResult.Status == HttpStatusCodeEX.Forbidden)
@@ -1238,12 +1238,12 @@ namespace TransferClientLib
 			//证书无效
 			else if (taskResult.Status == HttpStatusCodeEX.CertInvalid)
 			{
-				TransferInProgressEvent?.Invoke(this, new TransferInProgressEventArgs(90000, "", 0));
+				TransferInProgressEvent?.Invoke(this, new TransferInProgressEventArgs((int)MessageCodes.CERT_INVALID, "", 0));
 			}
 			//写入设备IO异常
 			else if (taskResult.Status == HttpStatusCodeEX.IOException)
 			{
-				TransferInProgressEvent?.Invoke(this, new TransferInProgressEventArgs(91000, "", 0));
+				TransferInProgressEvent?.Invoke(this, new TransferInProgressEventArgs((int)MessageCodes.IO_ERROR, "", 0));
 			}
 			return taskResult;
 		}
@@ -1255,7 +1255,7 @@ namespace TransferClientLib
 			{
 				return MessageCodes.LOGIN_ERROR;
 			}
-			if (currentAuthorization.Password == "~+^CANCELED^+~")
+			if (currentAuthorization.Password == ServiceHelper.CANCEL_FLAG)
 			{
 				RequestCanceled = true;
 				return MessageCodes.LOGIN_ERROR;
@@ -1274,7 +1274,7 @@ namespace TransferClientLib
 			{
 				return MessageCodes.LOGIN_ERROR;
 			}
-			if (progress.Code == 1106)
+			if (progress.Code == (int)MessageCodes.LOGIN_SUCCESSFUL)
 			{
 				return MessageCodes.LOGIN_SUCCESSFUL;
 			}

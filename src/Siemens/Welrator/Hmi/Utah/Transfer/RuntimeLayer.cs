@@ -585,7 +585,7 @@ public partial class RuntimeLayer : IDisposable
 			return isSucceeded;
 		}
 
-		OnTransferInProgressEvent(this, new TransferInProgressEventArgs(11000, "", 0));
+		OnTransferInProgressEvent(this, new TransferInProgressEventArgs((int)MessageCodes.GET_PROJECT_SOURCE_FAILED, "", 0));
 		return false;
 	}
 
@@ -926,7 +926,7 @@ public partial class RuntimeLayer : IDisposable
 				}
 		}
 
-		if (result.Code == 1216)
+		if ((TransferClientLib.MessageCodes)result.Code == TransferClientLib.MessageCodes.LOGIN_LOCKED)
 		{
 			this.RuntimeMessageBoxEvent?.Invoke(message, caption, 0, 0x00000004, 0);
 			return new TransferClientLib.AuthorizationResult() { Password = cancelledPassword };
@@ -940,7 +940,7 @@ public partial class RuntimeLayer : IDisposable
 				this.Cancel();
 				return new TransferClientLib.AuthorizationResult()
 				{
-					Result = 1,
+					Result = INPUT_CANCELLED,
 					User = string.Empty,
 					Password = cancelledPassword
 				};
@@ -949,7 +949,7 @@ public partial class RuntimeLayer : IDisposable
 			{
 				return new TransferClientLib.AuthorizationResult()
 				{
-					Result = 0,
+					Result = INPUT_OK,
 					User = "smart",
 					Password = userInputPwd,
 				};

@@ -249,13 +249,13 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
                 queryStatusEvent.Set();
             }
 
-            if (lastTransferResult != (ENTRCE_RESULT)0)
+            if (lastTransferResult != ENTRCE_RESULT.NO_ERROR)
             {
                 ResourceManager resourceManager = UtahApplication.CachedResourceManager(typeof(TransferService));
 
                 switch (lastTransferResult)
                 {
-                    case (ENTRCE_RESULT)50659328:
+                    case ENTRCE_RESULT.WRONG_OS_VERSION:
                         if ((TransferServiceMessageBox != null) && (currentDeviceOperatingSystem != "Windows"))
                         {
                             string caption = resourceManager.GetString("TransferErrorText");
@@ -270,56 +270,56 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
                         }
                         break;
 
-                    case (ENTRCE_RESULT)51118080:
+                    case ENTRCE_RESULT.WRONG_OS_VERSION_INFO:
                         TransferServiceMessageBox?.Invoke(string.Empty, string.Empty, (int)lastTransferResult, 1, 1);
                         break;
 
-                    case (ENTRCE_RESULT)50724864:
+                    case ENTRCE_RESULT.WRONG_TARGET_DEVICE:
                         string wrongTargetDeviceType = resourceManager.GetString("WrongTargetDeviceType");
                         TransferErrorHandler(wrongTargetDeviceType);
                         break;
 
-                    case (ENTRCE_RESULT)16842752:
+                    case ENTRCE_RESULT.CONNECT_FAILED:
                         string connectFailure = resourceManager.GetString("ConnectFailure");
                         TransferErrorHandler(connectFailure);
                         break;
 
-                    case (ENTRCE_RESULT)100728832:
+                    case ENTRCE_RESULT.NO_VALID_SETTINGS:
                         string noValidSettings = resourceManager.GetString("NoValidSettings");
                         TransferErrorHandler(noValidSettings);
                         break;
 
-                    case (ENTRCE_RESULT)100663296:
+                    case ENTRCE_RESULT.NO_DOWNLOAD_DLL:
                         string noDownLoadDLL = resourceManager.GetString("NoDownloadDLL");
                         TransferErrorHandler(noDownLoadDLL);
                         break;
 
-                    case (ENTRCE_RESULT)100794368:
+                    case ENTRCE_RESULT.PROSAVE_NOT_INSTALLED:
                         string sProsaveNotInstalled = resourceManager.GetString("ProSaveNotInstalled");
                         TransferErrorHandler(sProsaveNotInstalled);
                         break;
 
-                    case (ENTRCE_RESULT)50987008:
+                    case ENTRCE_RESULT.NOT_SUPPORTED:
                         string sNotSupported = resourceManager.GetString("NotSupportedByDevice");
                         TransferErrorHandler(sNotSupported);
                         break;
 
-                    case (ENTRCE_RESULT)51052544:
+                    case ENTRCE_RESULT.BOOTSCREEN_INVALID:
                         string sBootscreenWrong = resourceManager.GetString("BootScreenImageIsInvalid");
                         TransferErrorHandler(sBootscreenWrong);
                         break;
 
-                    case (ENTRCE_RESULT)50464256:
+                    case ENTRCE_RESULT.PROJECT_FILE_FAULTY:
                         string sProjectFileFaulty = resourceManager.GetString("ProjectFileFaulty");
                         TransferErrorHandler(sProjectFileFaulty);
                         break;
 
-                    case (ENTRCE_RESULT)67108864:
+                    case ENTRCE_RESULT.CANCELLED:
                         string sOperationCanceled = resourceManager.GetString("OperationWasCancelled");
                         TransferErrorHandler(sOperationCanceled);
                         break;
 
-                    case (ENTRCE_RESULT)67174401:
+                    case ENTRCE_RESULT.TRANSFER_ALREADY_RUNNING:
                         string sTransferAlreadyRunning = resourceManager.GetString("TransferAlreadyRunning");
                         if (TransferServiceMessage != null)
                         {
@@ -447,7 +447,7 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
 
             int result = iDefaultButton;
 
-            if (lastError == 50659328)
+            if (lastError == (int)ENTRCE_RESULT.WRONG_OS_VERSION)
             {
                 wrongOsVersionMessage = sMessage;
                 if (TransferServiceMessage != null)
@@ -518,7 +518,7 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
             else
             {
                 lastTransferResult = result;
-                TransferFinishedHandler(result == (ENTRCE_RESULT)0);
+                TransferFinishedHandler(result == ENTRCE_RESULT.NO_ERROR);
             }
         }
 

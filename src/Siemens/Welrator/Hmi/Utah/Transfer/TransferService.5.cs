@@ -446,7 +446,7 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
         {
             int result = iDefaultButton;
 
-            if (lastError != unchecked((int)0x03050000))
+            if (lastError != (int)ENTRCE_RESULT.WRONG_OS_VERSION)
             {
                 bool bAbortIgnore = false;
                 MessageBoxButtons messageBoxButtons = MessageBoxButtons.OK;

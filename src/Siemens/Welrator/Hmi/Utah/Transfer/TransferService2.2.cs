@@ -351,7 +351,7 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
 
                     success = await runtimeLayer.ResetBootScreenAsync(hostName);
 
-                    lastTransferResult = (ENTRCE_RESULT_EX)(success ? 0 : 1);
+                    lastTransferResult = success ? ENTRCE_RESULT_EX.ENTRCE_SUCCEEDED : ENTRCE_RESULT_EX.ENTRCE_FAILED;
 
                     currentAction = action;
 
@@ -701,7 +701,7 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
                     currentAction = TransferAction.StartScreen;
 
                     success = await runtimeLayer.SetBootScreenAsync(hostName, imgPath);
-                    lastTransferResult = (ENTRCE_RESULT_EX)(success ? 0 : 1);
+                    lastTransferResult = success ? ENTRCE_RESULT_EX.ENTRCE_SUCCEEDED : ENTRCE_RESULT_EX.ENTRCE_FAILED;
 
                     currentAction = action;
 
@@ -760,7 +760,7 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
                     settings["NetworkDiscovery"] = state;
 
                     success = await runtimeLayer.SaveSettingAsync(hostName, settings);
-                    lastTransferResult = (ENTRCE_RESULT_EX)(success ? 0 : 1);
+                    lastTransferResult = success ? ENTRCE_RESULT_EX.ENTRCE_SUCCEEDED : ENTRCE_RESULT_EX.ENTRCE_FAILED;
 
                     currentAction = action;
 
@@ -813,7 +813,7 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
                         settings["ModifyAccount"] = new { username = "smart", password = TransferClientLib.EncryptionHelper.SHA_512(password) };
                     }
                     success = await runtimeLayer.SaveSettingAsync(hostName, settings);
-                    lastTransferResult = (ENTRCE_RESULT_EX)(success ? 0 : 1);
+                    lastTransferResult = success ? ENTRCE_RESULT_EX.ENTRCE_SUCCEEDED : ENTRCE_RESULT_EX.ENTRCE_FAILED;
 
                     currentAction = action;
 
@@ -868,7 +868,7 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
                     settings["DateTime"] = dateTime;
 
                     success = await runtimeLayer.SaveSettingAsync(hostName, settings);
-                    lastTransferResult = (ENTRCE_RESULT_EX)(success ? 0 : 1);
+                    lastTransferResult = success ? ENTRCE_RESULT_EX.ENTRCE_SUCCEEDED : ENTRCE_RESULT_EX.ENTRCE_FAILED;
 
                     currentAction = action;
 
