@@ -135,8 +135,8 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
         }
 
         /// <summary>
-        /// Set up PRIMEPCEngineering connection.
-        /// The first thing about communicating with the smart line through PRIMEPCEngineering 
+        /// Set up S7DOS connection.
+        /// The first thing about communicating with the smart line through S7DOS 
         /// is to make the connection.
         /// </summary>
         [SecurityCritical]
@@ -157,12 +157,11 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
             S7DosStruct.DB_INFO_BLK ib = new S7DosStruct.DB_INFO_BLK();
             ib.plc.legitimation_state = 0;
             ib.plc.max_pdu_size = 0;
-            Marshal.SizeOf(ib);
 
-            int s7DosHandle = -1;
+            int result = -1;
             try
             {
-                s7DosHandle = S7DosFuncs.S7db_open(IntPtr.Zero, IntPtr.Zero, (ushort)0, ref to, ref this.rhs7dos, ref ib, 136);
+                result = S7DosFuncs.S7db_open(IntPtr.Zero, IntPtr.Zero, 0, ref to, ref this.rhs7dos, ref ib, 136);
             }
             catch (Exception ex)
             {
@@ -172,7 +171,7 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
             {
                 Marshal.FreeHGlobal(to.device_str);
             }
-            return ((s7DosHandle == 0)) ? S7DosError.NoError : S7DosError.SetConnectionFailed;
+            return (result == 0) ? S7DosError.NoError : S7DosError.SetConnectionFailed;
 
         }
 
@@ -281,10 +280,10 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
 
             try
             {
-                for (int j = 0; j < (int)s7IE_RES_Identify.CountOfNodes; j++)
+                for (int j = 0; j < s7IE_RES_Identify.CountOfNodes; j++)
                 {
                     S7DosStruct.CD7NODESTRUCT node = s7IE_RES_Identify.Node[j];
-                    Hashtable dictionary = new Hashtable
+                    Hashtable device = new Hashtable
                     {
                         [STATION_TYPE] = Encoding.Default.GetString(node.TypeOfStation).Trim('\0'),
                         [IP_ADDRESS] = new IPAddress(node.IPAdress),
@@ -292,10 +291,9 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
                         [LTSAP] = 513u,
                         [RTSAP] = 513u
                     };
-                    bool flag = GetIeParams(node, dictionary);
-                    if (flag)
+                    if (GetIeParams(node, device))
                     {
-                        if (dictionary[DEVICE_TYPE] != null && IsV5Device(dictionary[DEVICE_TYPE].ToString(), dictionary[FW_VERSION].ToString()) && node.LengthName >= 5)
+                        if (device[DEVICE_TYPE] != null && IsV5Device(device[DEVICE_TYPE].ToString(), device[FW_VERSION].ToString()) && node.LengthName >= 5)
                         {
                             //Device smart v5.0.0.0 needs further work,
                             //because the v5.0 stationName is based on this specification {StationName.#.DNS}
@@ -303,21 +301,21 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
                             //Then, get the dns ip from device too.
                             byte[] stationName = new byte[node.LengthName - 5];
                             Array.Copy(node.NameOfStation, stationName, stationName.Length);
-                            dictionary[STATION_NAME] = Encoding.Default.GetString(stationName).Trim('\0');
+                            device[STATION_NAME] = Encoding.Default.GetString(stationName).Trim('\0');
                             byte[] dns = new byte[4];
                             Array.Copy(node.NameOfStation, stationName.Length + 1, dns, 0, dns.Length);
-                            dictionary[LOCAL_DNSADDRESS] = string.Join(".", dns.Select(x => x.ToString()).ToArray());
+                            device[LOCAL_DNSADDRESS] = string.Join(".", dns.Select(x => x.ToString()).ToArray());
                         }
                         else
                         {
-                            dictionary[STATION_NAME] = Encoding.Default.GetString(node.NameOfStation).Trim('\0');
-                            if (!dictionary.ContainsKey(LOCAL_DNSADDRESS))
+                            device[STATION_NAME] = Encoding.Default.GetString(node.NameOfStation).Trim('\0');
+                            if (!device.ContainsKey(LOCAL_DNSADDRESS))
                             {
-                                dictionary[LOCAL_DNSADDRESS] = "0.0.0.0";
+                                device[LOCAL_DNSADDRESS] = "0.0.0.0";
                             }
                         }
 
-                        list.Add(dictionary);
+                        list.Add(device);
                     }
 
                 }
@@ -368,8 +366,8 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
             {
                 try
                 {
-                    int num = S7DosFuncs.S7ie_GetIeParam(this.rhs7dos, (IntPtr)0, IntPtr.Zero, 0, ref reqGetIeParams, Marshal.SizeOf(reqGetIeParams), ref resGetIeParams, Marshal.SizeOf(resGetIeParams), ref errorType);
-                    if (0 == num && resGetIeParams.LengthOfIpStruct > 0)
+                    int result = S7DosFuncs.S7ie_GetIeParam(this.rhs7dos, (IntPtr)0, IntPtr.Zero, 0, ref reqGetIeParams, Marshal.SizeOf(reqGetIeParams), ref resGetIeParams, Marshal.SizeOf(resGetIeParams), ref errorType);
+                    if (0 == result && resGetIeParams.LengthOfIpStruct > 0)
                     {
                         uint ipNum = (uint)IPAddress.HostToNetworkOrder((int)resGetIeParams.IpStruct.LocalIpAddress);
                         device[LOCAL_IPADDRESS] = new IPAddress(ipNum);
@@ -378,7 +376,7 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
                         device[LOCAL_SUBNETMASK] = new IPAddress(maskNum).ToString();
 
                         uint gwNum = (uint)IPAddress.HostToNetworkOrder((int)resGetIeParams.IpStruct.LocalDefaultRouter);
-                        device[LOCAL_GATEWAY] = new IPAddress(gwNum).ToString().ToString();
+                        device[LOCAL_GATEWAY] = new IPAddress(gwNum).ToString();
                         device[LOCAL_DEFAULROUTER] = device[LOCAL_GATEWAY];
                         device[DHCP_ACTIVE] = resGetIeParams.DhcpStruct.DhcpActive;
 
@@ -412,7 +410,7 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
                             }
                         }
 
-                        return (num == 0);
+                        return (result == 0);
                     }
                 }
                 catch (Exception ex)
@@ -488,7 +486,7 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
                 {
                     try
                     {
-                        return ((S7DosFuncs.S7ie_SetIeParam(this.rhs7dos, IntPtr.Zero, IntPtr.Zero, 0, ref s7IE_REQ_SetIeParams, Marshal.SizeOf(s7IE_REQ_SetIeParams)) == 0)) ? S7DosError.NoError : S7DosError.SetIpFailed;
+                        return (S7DosFuncs.S7ie_SetIeParam(this.rhs7dos, IntPtr.Zero, IntPtr.Zero, 0, ref s7IE_REQ_SetIeParams, Marshal.SizeOf(s7IE_REQ_SetIeParams)) == 0) ? S7DosError.NoError : S7DosError.SetIpFailed;
                     }
                     catch (Exception ex)
                     {
@@ -546,7 +544,7 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
                 {
                     try
                     {
-                        return ((S7DosFuncs.S7ie_SetIeParam(this.rhs7dos, IntPtr.Zero, IntPtr.Zero, 0, ref s7IE_REQ_SetIeParams, Marshal.SizeOf(s7IE_REQ_SetIeParams)) == 0)) ? S7DosError.NoError : S7DosError.SetIpFailed;
+                        return (S7DosFuncs.S7ie_SetIeParam(this.rhs7dos, IntPtr.Zero, IntPtr.Zero, 0, ref s7IE_REQ_SetIeParams, Marshal.SizeOf(s7IE_REQ_SetIeParams)) == 0) ? S7DosError.NoError : S7DosError.SetIpFailed;
                     }
                     catch (Exception ex)
                     {
@@ -625,7 +623,7 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
         }
 
         /// <summary>
-        /// Close the PRIMEPCEngineering connection after communication with the smart line.
+        /// Close the S7DOS connection after communication with the smart line.
         /// </summary>
         [SecurityCritical]
         public bool CloseS7DosDB()
@@ -983,7 +981,7 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
             // Support software: Siemens:         SW:                          5.4.0.0_4
             string support_software_from_snmp = substr.Where(x => x.Contains("SW:"))
                             .FirstOrDefault()?.Replace("SW:", "")
-                            .ToString().Trim() ?? String.Empty;
+                            .Trim() ?? String.Empty;
             targetDevice[FW_VERSION] = FormatFWVersionStr(support_software_from_snmp);
 
             // Siemens:         WELRATOR:                  Smart Line HMI
@@ -996,19 +994,19 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
             // Siemens:         WELRATOR:Smart_HMI Smart Panel HMI
             // Siemens:         WELRATOR:Smart_HMI Smart Panel Plus HMI
             string devicetype_from_snmp = substr.Where(x => x.Contains("Smart"))
-                                                    .FirstOrDefault()?.ToString().Replace("Smart Smart", "Smart").Trim() ?? String.Empty;
+                                                    .FirstOrDefault()?.Replace("Smart Smart", "Smart").Trim() ?? String.Empty;
             targetDevice[DEVICE_TYPE] = FormatDeviceTypeStr(devicetype_from_snmp);
 
             // Siemens:         HW:Q1217 SV-160718-HD000123
             // Siemens:         HW:              SV-110716-RN000169
             targetDevice[SERIAL_NUMBER] = substr.Where(x => x.Contains("SV-"))
-                                .FirstOrDefault()?.ToString().Trim() ?? String.Empty;
+                                .FirstOrDefault()?.Trim() ?? String.Empty;
 
             // Siemens:         HW:1.1    SV-160718-HD000123
             // Siemens:         HW:4.0
             targetDevice[HW_VERSION] = substr.Where(x => x.Contains("HW:"))
                                                 .FirstOrDefault()?.Replace("HW:", "")
-                                                .ToString().Trim() ?? String.Empty;
+                                                .Trim() ?? String.Empty;
 
             // Siemens.SMART_LINE_HMI,6AV6647-0AB11-3AX0_1.1,_6.17.0.0
             targetDevice[MLFB] = substr[TransferOnlineAccessService.MLFB_INDEX]?.Trim() ?? String.Empty;
@@ -1068,13 +1066,13 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
         #region snmp device version function
         private byte[] GetByteArray(string dns)
         {
-            string[] temp = dns.Split('.');
-            byte[] stationTempByte = new byte[temp.Length];
-            for (int i = 0; i < temp.Length; i++)
+            string[] parts = dns.Split('.');
+            byte[] dnsBytes = new byte[parts.Length];
+            for (int i = 0; i < parts.Length; i++)
             {
-                stationTempByte[i] = byte.Parse(temp[i]);
+                dnsBytes[i] = byte.Parse(parts[i]);
             }
-            return stationTempByte;
+            return dnsBytes;
         }
 
         public bool IsV5Device(string deviceType, string fwVersion)
