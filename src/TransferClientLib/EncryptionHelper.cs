@@ -10,9 +10,9 @@ namespace TransferClientLib
 		{
 			byte[] authByteArray = Encoding.UTF8.GetBytes(originalText);
 			byte[] EncryAuth_sha512;
-			using (SHA512 sHA512 = SHA512.Create())
+			using (SHA512 sha512 = SHA512.Create())
 			{
-				EncryAuth_sha512 = sHA512.ComputeHash(authByteArray);
+				EncryAuth_sha512 = sha512.ComputeHash(authByteArray);
 			}
 			return BitConverter.ToString(EncryAuth_sha512).Replace("-", "").ToLower();
 		}

@@ -890,7 +890,7 @@ namespace TransferClientLib
 
 		private static string GetHashPassword(string password, string loginId)
 		{
-			return EncryptionHelper.SHA_512((EncryptionHelper.SHA_512(password) + loginId));
+			return EncryptionHelper.SHA_512(EncryptionHelper.SHA_512(password) + loginId);
 		}
 
 		/// <summary>
@@ -1226,8 +1226,7 @@ namespace TransferClientLib
 				};
 				if (!string.IsNullOrWhiteSpace(taskResult.ResponseMessage))
 				{
-					Progress progress = new Progress();
-					progress = System.Text.Json.JsonSerializer.Deserialize<Progress>(taskResult.ResponseMessage, jsonSerializerOptions);
+					Progress progress = System.Text.Json.JsonSerializer.Deserialize<Progress>(taskResult.ResponseMessage, jsonSerializerOptions);
 					taskResult.ResponseMessage = string.Empty;
 					if (await PerformLoginAsync(url, progress) == MessageCodes.LOGIN_SUCCESSFUL)
 					{
