@@ -21,8 +21,6 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
 {
     public partial class TransferService : ITransferService, ILoadable, ITransferEvents, ITransferStatus
     {
-        #region
-
         string LookUpProToolName(string internalDeviceName)
         {
             string name = internalDeviceName;
@@ -300,16 +298,16 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
 
         bool IsIPAddress(string EthernetParam)
         {
-            string[] tmpChar = EthernetParam.Split('.');
-            if (tmpChar == null || 4 != tmpChar.Length)
+            string[] octets = EthernetParam.Split('.');
+            if (octets == null || 4 != octets.Length)
             {
                 return false;
             }
 
             byte result;
-            foreach (var one in tmpChar)
+            foreach (var octet in octets)
             {
-                if (!byte.TryParse(one, out result))
+                if (!byte.TryParse(octet, out result))
                 {
                     return false;
                 }
@@ -317,8 +315,6 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
 
             return true;
         }
-
-        #endregion
 
         #region ILoadable Members
 
@@ -350,8 +346,6 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
 
         #endregion
 
-        #region
-
         private static string GetLocalServer32(string classID)
         {
             if (String.IsNullOrEmpty(classID))
@@ -370,7 +364,7 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
                 }
 
                 object value = subkey.GetValue(string.Empty);
-                if (value is string == false)
+                if (!(value is string))
                 {
                     LogHelper.WriteLog("Could not get value from " + subKeyName);
                     return null;
@@ -413,7 +407,7 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
                 }
 
                 object value = subkey.GetValue(string.Empty);
-                if (value is string == false)
+                if (!(value is string))
                 {
                     LogHelper.WriteLog("Could not get value from " + subKeyName);
                     return null;
@@ -429,10 +423,6 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
                 return GetLocalServer32(classID);
             }
         }
-
-        #endregion
-
-        #region
 
         private const int MessageBoxFlagYes = 1;
         private const int MessageBoxFlagNo = 2;
@@ -531,7 +521,6 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
 
             return result;
         }
-        #endregion
 
         private delegate int TransferMessageBoxDelegate(string sMessage, string sCaption, int lastError, int lType, int lDefaultButton);
         private delegate void TransferMessageDelegate(string message);

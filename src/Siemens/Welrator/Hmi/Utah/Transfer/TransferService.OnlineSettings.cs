@@ -288,16 +288,16 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
 
         private string[] CombineOSUpdateFiles(string imagePath)
         {
-            bool isInputed = false;
+            bool folderCreated = false;
             System.IO.DirectoryInfo prodectFolder = new System.IO.DirectoryInfo(System.IO.Path.GetTempPath());
-            while (!isInputed)
+            while (!folderCreated)
             {
                 string name = "WCF" + System.IO.Path.GetFileNameWithoutExtension(System.IO.Path.GetRandomFileName());
                 string pathString = System.IO.Path.Combine(System.IO.Path.GetTempPath(), name);
                 if (!System.IO.Directory.Exists(pathString))
                 {
                     prodectFolder = System.IO.Directory.CreateDirectory(pathString);
-                    isInputed = true;
+                    folderCreated = true;
                 }
             }
             var outProductFolder = prodectFolder.FullName;
@@ -383,8 +383,7 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
                 {
                     string message = resManager.GetString("USBDirExists");
                     string caption = resManager.GetString("USBDirExistsCaption");
-                    int result;
-                    result = TransferMessageBox(message, caption, (int)UtahMessageBoxButtons.OK, (int)UtahMessageBoxIcon.Warning, (int)UtahMessageBoxDefaultButton.button2);
+                    int result = TransferMessageBox(message, caption, (int)UtahMessageBoxButtons.OK, (int)UtahMessageBoxIcon.Warning, (int)UtahMessageBoxDefaultButton.button2);
 
                     if (result != (int)UtahMessageBoxResult.IDOK)
                     {
@@ -449,16 +448,16 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
 
         private string CombineRescueStickFiles(string imagePath, string rescueStickPath)
         {
-            bool isInputed = false;
+            bool folderCreated = false;
             System.IO.DirectoryInfo prodectFolder = new System.IO.DirectoryInfo(System.IO.Path.GetTempPath());
-            while (!isInputed)
+            while (!folderCreated)
             {
                 string name = "WCF" + System.IO.Path.GetFileNameWithoutExtension(System.IO.Path.GetRandomFileName());
                 string pathString = System.IO.Path.Combine(System.IO.Path.GetTempPath(), name);
                 if (!System.IO.Directory.Exists(pathString))
                 {
                     prodectFolder = System.IO.Directory.CreateDirectory(pathString);
-                    isInputed = true;
+                    folderCreated = true;
                 }
             }
             var outProductFolder = prodectFolder.FullName;
@@ -773,14 +772,14 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
                         {
                             bool success = false;
 
-                            TransferAction sAct = currentAction;
+                            TransferAction previousAction = currentAction;
                             currentAction = TransferAction.DateTime;
                             success = await Task.Run(() =>
                             {
                                 return InternalGetNetworkDiscoveryState(internalDeviceType, deviceType: "UNKNOWN", deliveryVersion, hostName, out state);
                             });
                             lastTransferResult = success ? TransferToolLib.ENTRCE_RESULT.SUCCESS : this.transferServer.GetLastError();
-                            currentAction = sAct;
+                            currentAction = previousAction;
 
                             return success ?
                                 (TransferResults.CLEAN, state == 1) :
@@ -845,7 +844,7 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
                         {
                             bool success = false;
 
-                            TransferAction sAct = currentAction;
+                            TransferAction previousAction = currentAction;
                             currentAction = TransferAction.DateTime;
                             success = await Task.Run(() =>
                             {
@@ -853,7 +852,7 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
                             });
                             lastTransferResult = success ? TransferToolLib.ENTRCE_RESULT.SUCCESS : this.transferServer.GetLastError();
 
-                            currentAction = sAct;
+                            currentAction = previousAction;
 
                             return success ? TransferResults.CLEAN : TransferResults.FAULTED;
                         }
@@ -916,14 +915,14 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
                         {
                             bool success = false;
 
-                            TransferAction sAct = currentAction;
+                            TransferAction previousAction = currentAction;
                             currentAction = TransferAction.DateTime;
                             success = await Task.Run(() =>
                             {
                                 return InternalGetRemotePasswordState(internalDeviceType, deviceType: "UNKNOWN", deliveryVersion, hostName, out state);
                             });
                             lastTransferResult = success ? TransferToolLib.ENTRCE_RESULT.SUCCESS : this.transferServer.GetLastError();
-                            currentAction = sAct;
+                            currentAction = previousAction;
 
                             return success ?
                                 (TransferResults.CLEAN, state == 1) :
@@ -988,14 +987,14 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
                         {
                             bool success = false;
 
-                            TransferAction sAct = currentAction;
+                            TransferAction previousAction = currentAction;
                             currentAction = TransferAction.DateTime;
                             success = await Task.Run(() =>
                             {
                                 return InternalSetRemotePassword(internalDeviceType, deviceType: "UNKNOWN", deliveryVersion, hostName, password);
                             });
                             lastTransferResult = success ? TransferToolLib.ENTRCE_RESULT.SUCCESS : this.transferServer.GetLastError();
-                            currentAction = sAct;
+                            currentAction = previousAction;
 
                             return success ? TransferResults.CLEAN : TransferResults.FAULTED;
                         }

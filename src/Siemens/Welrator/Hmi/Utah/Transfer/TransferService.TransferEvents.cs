@@ -33,7 +33,7 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
             string[] entries = deviceLink.Split(';');
 
             string device = string.Empty;
-            string intergace = string.Empty;
+            string interfaceType = string.Empty;
             string target = string.Empty;
             string param = string.Empty;
 
@@ -61,7 +61,7 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
                         device = value;
                         continue;
                     case "INTERFACE":
-                        intergace = value;
+                        interfaceType = value;
                         continue;
                     case "PARAMS":
                         string[] paramParts = value.Split('#');
@@ -132,48 +132,48 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
                 result = device + " - ";
             }
 
-            if (intergace == TransferService.DEVICEMODESERIAL)
+            if (interfaceType == TransferService.DEVICEMODESERIAL)
             {
                 result = result + target + ": " + param + " " + resourceManager.GetString("Baud.Text");
             }
-            else if (intergace == TransferService.DEVICEMODEMPI)
+            else if (interfaceType == TransferService.DEVICEMODEMPI)
             {
                 result += resourceManager.GetString("ModeMPI.Text");
                 result = result + ": " + resourceManager.GetString("MPIStation.Text") + " = " + target;
             }
-            else if (intergace == TransferService.DEVICEMODEETHERNET)
+            else if (interfaceType == TransferService.DEVICEMODEETHERNET)
             {
                 result += resourceManager.GetString("ModeEthernet.Text");
                 result = result + ": " + param;
             }
-            else if (intergace == TransferService.DEVICEMODES7ETHERNET)
+            else if (interfaceType == TransferService.DEVICEMODES7ETHERNET)
             {
                 result += resourceManager.GetString("ModeS7Ethernet.Text");
                 result = result + ": " + param;
             }
-            else if (intergace == TransferService.DEVICEMODEUSB)
+            else if (interfaceType == TransferService.DEVICEMODEUSB)
             {
                 result += resourceManager.GetString("ModeUSB.Text");
             }
-            else if (intergace == TransferService.DEVICEMODEUSBSERIAL)
+            else if (interfaceType == TransferService.DEVICEMODEUSBSERIAL)
             {
                 result += resourceManager.GetString("ModeUSBSerial.Text");
             }
-            else if (intergace == TransferService.DEVICEMODEUSBSTICK)
+            else if (interfaceType == TransferService.DEVICEMODEUSBSTICK)
             {
                 result += resourceManager.GetString("ModeUSBStick.Text");
             }
-            else if (intergace == TransferService.DEVICEMODESERIALPPI)
+            else if (interfaceType == TransferService.DEVICEMODESERIALPPI)
             {
                 result = result + target + ": " + param + " " + resourceManager.GetString("Baud.Text");
             }
-            else if (intergace == TransferService.DEVICEMODEHTTP)
+            else if (interfaceType == TransferService.DEVICEMODEHTTP)
             {
                 result += resourceManager.GetString("ModeHTTP.Text");
                 result = result + ": " + target;
                 result = result + " " + param;
             }
-            else if (intergace == TransferService.DEVICEMODEFILE)
+            else if (interfaceType == TransferService.DEVICEMODEFILE)
             {
                 result += resourceManager.GetString("ModeFile.Text");
                 result = result + ": " + target;
@@ -425,8 +425,7 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
         {
             if (SyncTransferQueue == null)
             {
-                Queue tempQueue = new Queue();
-                SyncTransferQueue = Queue.Synchronized(tempQueue);
+                SyncTransferQueue = Queue.Synchronized(new Queue());
             }
 
             SyncTransferQueue.Enqueue(transferEntry);
@@ -787,10 +786,10 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
                 }
 
                 var configurationService = context.GetService(typeof(IConfiguration)) as IConfiguration;
-                string installedTransferToolDirectory = configurationService.BaseDirectory + @"\Transfer\TransferTool.exe";
-                if (File.Exists(installedTransferToolDirectory))
+                string installedTransferToolPath = configurationService.BaseDirectory + @"\Transfer\TransferTool.exe";
+                if (File.Exists(installedTransferToolPath))
                 {
-                    FileVersionInfo fileVersion = FileVersionInfo.GetVersionInfo(installedTransferToolDirectory);
+                    FileVersionInfo fileVersion = FileVersionInfo.GetVersionInfo(installedTransferToolPath);
                     LogHelper.WriteLog(" TransferTool.exe: " + fileVersion.FileVersion);
                 }
                 else
@@ -813,10 +812,10 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
                 {
                     LogHelper.WriteLog("Registry: " + registryPath);
 
-                    if (installedTransferToolDirectory.ToLowerInvariant() != registryPath.ToLowerInvariant())
+                    if (installedTransferToolPath.ToLowerInvariant() != registryPath.ToLowerInvariant())
                     {
                         LogHelper.WriteLog("Registered TransferTool location not as expected!");
-                        LogHelper.WriteLog("Expected: " + installedTransferToolDirectory);
+                        LogHelper.WriteLog("Expected: " + installedTransferToolPath);
                     }
                     else
                     {

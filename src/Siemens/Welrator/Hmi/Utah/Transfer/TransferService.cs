@@ -46,19 +46,19 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
         {
             string shortPath = path;
             int bufferLen = 260;
-            StringBuilder longPathBuffer = new StringBuilder(bufferLen);
+            StringBuilder shortPathBuffer = new StringBuilder(bufferLen);
 
-            uint res = Kernel32.GetShortPathNameW(path, longPathBuffer, (uint)bufferLen);
+            uint res = Kernel32.GetShortPathNameW(path, shortPathBuffer, (uint)bufferLen);
             if (res > bufferLen)
             {
-                // longPathBuffer is too small for path
+                // shortPathBuffer is too small for path
                 bufferLen = 32767;
-                longPathBuffer = new StringBuilder(bufferLen);
-                res = Kernel32.GetShortPathNameW(path, longPathBuffer, (uint)bufferLen);
+                shortPathBuffer = new StringBuilder(bufferLen);
+                res = Kernel32.GetShortPathNameW(path, shortPathBuffer, (uint)bufferLen);
             }
             if (res != 0)
             {
-                shortPath = longPathBuffer.ToString();
+                shortPath = shortPathBuffer.ToString();
             }
             return shortPath;
         }
@@ -152,16 +152,16 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
                     using (System.IO.FileStream fs = System.IO.File.OpenRead(infoFilePath))
                     using (System.IO.StreamReader fileStreamReader = new System.IO.StreamReader(fs, System.Text.Encoding.Default))
                     {
-                        string firstLine = fileStreamReader.ReadLine();
-                        while (firstLine != null)
+                        string line = fileStreamReader.ReadLine();
+                        while (line != null)
                         {
-                            firstLine = firstLine.ToUpper(ConversionCultureInfo);
-                            if (firstLine.StartsWith("<?XML "))
+                            line = line.ToUpper(ConversionCultureInfo);
+                            if (line.StartsWith("<?XML "))
                             {
                                 docIsXml = true;
                                 break;
                             }
-                            firstLine = fileStreamReader.ReadLine();
+                            line = fileStreamReader.ReadLine();
                         }
                     }
                 }
@@ -347,9 +347,9 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
 
                     if (smartServer)
                     {
-                        string destruntimeFilePath = System.IO.Path.Combine(infoDirectory, "SmartServer.rld");
+                        string sourceRuntimeFilePath = System.IO.Path.Combine(infoDirectory, "SmartServer.rld");
                         string runtimeFilePath = System.IO.Path.Combine(tmpDirPath, "SmartServer.rld");
-                        System.IO.File.Copy(destruntimeFilePath, runtimeFilePath, true);
+                        System.IO.File.Copy(sourceRuntimeFilePath, runtimeFilePath, true);
                     }
                 } // ...no xml format
             } // try
@@ -506,7 +506,7 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
                     string devName = device.Name;
                     string zieltyp = string.Empty;
                     string deviceLink = string.Empty;
-                    string outFile = string.Empty;
+                    string linkParam = string.Empty;
                     ResourceManager rm = UtahApplication.CachedResourceManager(typeof(TransferService));
                     MultiLanguageString backupInfoLine = new MultiLanguageString("BackupInfoLine", typeof(TransferService));
                     Int32 LCID = Thread.CurrentThread.CurrentUICulture.LCID;
@@ -524,32 +524,32 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
                         if (dif_type == DEVICEMODESERIAL)
                         {
                             deviceLink = di.Parameter1;
-                            outFile = di.Parameter2 + " " + rm.GetString("Baud.Text");
+                            linkParam = di.Parameter2 + " " + rm.GetString("Baud.Text");
                         }
                         else if (dif_type == DEVICEMODEMPI)
                         {
                             deviceLink = di.InterfaceType;
-                            outFile = di.Parameter1;
+                            linkParam = di.Parameter1;
                         }
                         else if (dif_type == DEVICEMODEETHERNET)
                         {
                             deviceLink = di.InterfaceType;
-                            outFile = di.Parameter2;
+                            linkParam = di.Parameter2;
                         }
                         else if (dif_type == DEVICEMODES7ETHERNET)
                         {
                             deviceLink = di.InterfaceType;
-                            outFile = di.Parameter2;
+                            linkParam = di.Parameter2;
                         }
                         else if (dif_type == DEVICEMODEUSB)
                         {
                             deviceLink = di.InterfaceType;
-                            outFile = string.Empty;
+                            linkParam = string.Empty;
                         }
                         else if (dif_type == DEVICEMODEUSBSERIAL)
                         {
                             deviceLink = di.InterfaceType;
-                            outFile = string.Empty;
+                            linkParam = string.Empty;
                         }
                         else if (dif_type == DEVICEMODESERIALPPI)
                         {
@@ -562,12 +562,12 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
                             }
 
                             deviceLink = di.Parameter1;
-                            outFile = di.Parameter2;
+                            linkParam = di.Parameter2;
                         }
                         else if (dif_type == DEVICEMODEHTTP)
                         {
                             deviceLink = di.InterfaceType;
-                            outFile = di.Parameter1;
+                            linkParam = di.Parameter1;
                         }
                         else
                         {
@@ -576,7 +576,7 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
                             transferResults = TransferResults.TransferFailed;
                             return transferResults;
                         }
-                        backupInfoLine += (MultiLanguageString)(deviceLink + ": " + outFile);
+                        backupInfoLine += (MultiLanguageString)(deviceLink + ": " + linkParam);
                         SilentTransferMessageHandler((MultiLanguageString)GetFriendlyLinkInfo(backupInfoLine.ToString(), false), MessageLevels.Action);
 
                         if (null == transferServer)
@@ -589,7 +589,7 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
                             string targetFile = backupFile + " /" + backupType.ToUpper(ConversionCultureInfo);
                             string proTypeString = LookUpProSaveName(zieltyp);
                             currentAction = TransferAction.Backup;
-                            if (transferServer.ExecuteCommand(proTypeString, "BACKUP", deviceLink, outFile, targetFile, commType, LCID))
+                            if (transferServer.ExecuteCommand(proTypeString, "BACKUP", deviceLink, linkParam, targetFile, commType, LCID))
                             {
                                 transferResults = TransferResults.TransferOk;
                             }
@@ -636,7 +636,7 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
             Int32 LCID = Thread.CurrentThread.CurrentUICulture.LCID;
             string zieltyp = string.Empty;
             string dif_type = string.Empty;
-            string outFile = string.Empty;
+            string linkParam = string.Empty;
             try
             {
                 int found = deviceType.IndexOf('=');
@@ -699,32 +699,32 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
                 if (interfaceType == DEVICEMODESERIAL)
                 {
                     dif_type = param1;
-                    outFile = param2;
+                    linkParam = param2;
                 }
                 else if (interfaceType == DEVICEMODEMPI)
                 {
                     dif_type = interfaceType;
-                    outFile = param1;
+                    linkParam = param1;
                 }
                 else if (interfaceType == DEVICEMODEETHERNET)
                 {
                     dif_type = interfaceType;
-                    outFile = param2;
+                    linkParam = param2;
                 }
                 else if (interfaceType == DEVICEMODES7ETHERNET)
                 {
                     dif_type = interfaceType;
-                    outFile = param2;
+                    linkParam = param2;
                 }
                 else if (interfaceType == DEVICEMODEUSB)
                 {
                     dif_type = interfaceType;
-                    outFile = string.Empty;
+                    linkParam = string.Empty;
                 }
                 else if (interfaceType == DEVICEMODEUSBSERIAL)
                 {
                     dif_type = interfaceType;
-                    outFile = string.Empty;
+                    linkParam = string.Empty;
                 }
                 else if (interfaceType == DEVICEMODESERIALPPI)
                 {
@@ -737,12 +737,12 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
                     }
 
                     dif_type = param1;
-                    outFile = param2;
+                    linkParam = param2;
                 }
                 else if (interfaceType == DEVICEMODEHTTP)
                 {
                     dif_type = interfaceType;
-                    outFile = param1;
+                    linkParam = param1;
                 }
                 else
                 {
@@ -751,7 +751,7 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
                     transferResults = TransferResults.TransferFailed;
                     return transferResults;
                 }
-                backupInfoLine += (MultiLanguageString)(" " + dif_type + ": " + outFile);
+                backupInfoLine += (MultiLanguageString)(" " + dif_type + ": " + linkParam);
                 SilentTransferMessageHandler((MultiLanguageString)GetFriendlyLinkInfo(backupInfoLine.ToString(), false), MessageLevels.Action);
 
                 if (null == transferServer)
@@ -768,7 +768,7 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
                     string targetPath = backupFile + " /" + backupType.ToUpper(ConversionCultureInfo);
                     string proTypeString = LookUpProSaveName(zieltyp);
                     currentAction = TransferAction.Backup;
-                    if (transferServer.ExecuteCommand(proTypeString, "BACKUP", dif_type, outFile, targetPath, commType, LCID))
+                    if (transferServer.ExecuteCommand(proTypeString, "BACKUP", dif_type, linkParam, targetPath, commType, LCID))
                     {
                         transferResults = TransferResults.TransferOk;
                     }
@@ -810,7 +810,7 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
             Int32 LCID = Thread.CurrentThread.CurrentUICulture.LCID;
             string zieltyp = string.Empty;
             string dif_type = string.Empty;
-            string outFile = string.Empty;
+            string linkParam = string.Empty;
             try
             {
                 int found = deviceType.IndexOf('=');
@@ -877,32 +877,32 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
                     if (interfaceType == DEVICEMODESERIAL)
                     {
                         dif_type = param1;
-                        outFile = param2;
+                        linkParam = param2;
                     }
                     else if (interfaceType == DEVICEMODEMPI)
                     {
                         dif_type = interfaceType;
-                        outFile = param1;
+                        linkParam = param1;
                     }
                     else if (interfaceType == DEVICEMODEETHERNET)
                     {
                         dif_type = interfaceType;
-                        outFile = param2;
+                        linkParam = param2;
                     }
                     else if (interfaceType == DEVICEMODES7ETHERNET)
                     {
                         dif_type = interfaceType;
-                        outFile = param2;
+                        linkParam = param2;
                     }
                     else if (interfaceType == DEVICEMODEUSB)
                     {
                         dif_type = interfaceType;
-                        outFile = string.Empty;
+                        linkParam = string.Empty;
                     }
                     else if (interfaceType == DEVICEMODEUSBSERIAL)
                     {
                         dif_type = interfaceType;
-                        outFile = string.Empty;
+                        linkParam = string.Empty;
                     }
                     else if (interfaceType == DEVICEMODESERIALPPI)
                     {
@@ -915,12 +915,12 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
                         }
 
                         dif_type = param1;
-                        outFile = param2;
+                        linkParam = param2;
                     }
                     else if (interfaceType == DEVICEMODEHTTP)
                     {
                         dif_type = interfaceType;
-                        outFile = param1;
+                        linkParam = param1;
                     }
                     else
                     {
@@ -929,14 +929,14 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
                         transferResults = TransferResults.TransferFailed;
                         return transferResults;
                     }
-                    restoreInfoLine += (MultiLanguageString)(dif_type + ": " + outFile);
+                    restoreInfoLine += (MultiLanguageString)(dif_type + ": " + linkParam);
                     SilentTransferMessageHandler((MultiLanguageString)GetFriendlyLinkInfo(restoreInfoLine.ToString(), false), MessageLevels.Action);
                 }
                 else
                 {
                     zieltyp = deviceType;
                     dif_type = "COM1";
-                    outFile = "115200";
+                    linkParam = "115200";
                     fBoot = 1;
                 }
 
@@ -967,7 +967,7 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
                         currentAction = TransferAction.Restore;
                     }
 
-                    if (transferServer.ExecuteCommand(proSaveName, "RESTORE", dif_type, outFile, targetPath, fBoot, LCID))
+                    if (transferServer.ExecuteCommand(proSaveName, "RESTORE", dif_type, linkParam, targetPath, fBoot, LCID))
                     {
                         transferResults = TransferResults.TransferOk;
                     }

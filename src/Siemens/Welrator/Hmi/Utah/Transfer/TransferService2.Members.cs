@@ -236,7 +236,7 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
             ResourceManager resourceManager = UtahApplication.CachedResourceManager(typeof(TransferService));
 
             string device = string.Empty;
-            string intergace = string.Empty;
+            string interfaceType = string.Empty;
             string target = string.Empty;
             string param = string.Empty;
 
@@ -258,7 +258,7 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
                         device = value;
                         break;
                     case "INTERFACE":
-                        intergace = value;
+                        interfaceType = value;
                         break;
                     case "PARAMS":
                         string[] paramParts = value.Split('#');
@@ -306,7 +306,7 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
                 result = device + " - ";
             }
 
-            switch (intergace)
+            switch (interfaceType)
             {
                 case DEVICEMODESERIAL:
                 case DEVICEMODESERIALPPI:
