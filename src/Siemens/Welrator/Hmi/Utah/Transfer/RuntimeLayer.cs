@@ -418,7 +418,6 @@ public partial class RuntimeLayer : IDisposable
 
 	public bool Backup(string ip, string backupType, string backupFile)
 	{
-		_ = UtahApplication.CachedResourceManager(typeof(Service.TransferService2));
 
 		var task = Task.Run(async () =>
 		{

@@ -100,7 +100,7 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
             }
         }
 
-        private string CapitalizeFirstLetter(string text, bool flag)
+        private string CapitalizeFirstLetter(string text, bool lowerCaseRest)
         {
             if (string.IsNullOrEmpty(text))
             {
@@ -108,7 +108,7 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
             }
 
             string rest = text.Substring(1);
-            return char.ToUpper(text[0], ConversionCultureInfo) + (flag ? rest.ToLower(ConversionCultureInfo) : rest);
+            return char.ToUpper(text[0], ConversionCultureInfo) + (lowerCaseRest ? rest.ToLower(ConversionCultureInfo) : rest);
         }
 
         private void CleanPackNGoTempFiles(string folder)

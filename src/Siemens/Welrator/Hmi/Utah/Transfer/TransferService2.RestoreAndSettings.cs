@@ -71,30 +71,29 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
                 string sInterface = string.Empty;
                 string sMPIAddress = string.Empty;
                 string sBaudrate = string.Empty;
-                string sMode;
-                sMode = string.Empty;
+                string sMode = string.Empty;
                 foreach (var conn in deviceConnections)
                 {
-                    string pair1 = string.Empty;
-                    string pair2 = string.Empty;
+                    string key = string.Empty;
+                    string value = string.Empty;
                     int separatorIndex = conn.IndexOf('=');
                     if (separatorIndex > -1)
                     {
-                        pair1 = conn.Substring(0, separatorIndex);
-                        pair2 = conn.Substring(separatorIndex + 1);
+                        key = conn.Substring(0, separatorIndex);
+                        value = conn.Substring(separatorIndex + 1);
                     }
                     else
                     {
-                        pair1 = conn;
+                        key = conn;
                     }
 
-                    switch (pair1)
+                    switch (key)
                     {
                         case "INTERFACE":
-                            sInterface = pair2;
+                            sInterface = value;
                             break;
                         case "PARAMS":
-                            string [] split = pair2.Split('#');
+                            string [] split = value.Split('#');
                             if (split.Length > 0)
                             {
                                 sMPIAddress = split[0];
@@ -111,7 +110,7 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
                         case "OTHER":
                             break;
                         case "DEVICE":
-                            sDeviceType = pair2;
+                            sDeviceType = value;
                             break;
                         default:
                             break;
@@ -413,26 +412,26 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
 
                 foreach (var conn in deviceConnections)
                 {
-                    string pair1 = string.Empty;
-                    string pair2 = string.Empty;
+                    string key = string.Empty;
+                    string value = string.Empty;
                     int separatorIndex = conn.IndexOf('=');
                     if (separatorIndex > -1)
                     {
-                        pair1 = conn.Substring(0, separatorIndex);
-                        pair2 = conn.Substring(separatorIndex + 1);
+                        key = conn.Substring(0, separatorIndex);
+                        value = conn.Substring(separatorIndex + 1);
                     }
                     else
                     {
-                        pair1 = conn;
+                        key = conn;
                     }
 
-                    switch (pair1)
+                    switch (key)
                     {
                         case "INTERFACE":
-                            sInterface = pair2;
+                            sInterface = value;
                             break;
                         case "PARAMS":
-                            string[] split = pair2.Split('#');
+                            string[] split = value.Split('#');
                             if (split.Length > 0)
                             {
                                 sMPIAddress = split[0];
@@ -449,7 +448,7 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
                         case "OTHER":
                             break;
                         case "DEVICE":
-                            sDeviceType = pair2;
+                            sDeviceType = value;
                             break;
                         default:
                             break;
@@ -525,22 +524,22 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
                 }
 
                 bool res = false;
-                string currentityMedia = string.Empty;
+                string restoreMediaFile = string.Empty;
 
                 if (restoreFile.IndexOf("GET_FILE_INFO") > -1)
                 {
                     currentAction = TransferAction.RestoreFileInfo;
-                    currentityMedia = restoreFile.Replace("GET_FILE_INFO", "").TrimEnd();
+                    restoreMediaFile = restoreFile.Replace("GET_FILE_INFO", "").TrimEnd();
                 }
                 else
                 {
                     currentAction = TransferAction.Restore;
-                    currentityMedia = restoreFile;
+                    restoreMediaFile = restoreFile;
                 }
 
                 string firmwareInfo;
                 ESObject es;
-                if (GetRestoreFileInfo(resources2, currentityMedia, out firmwareInfo, out es))
+                if (GetRestoreFileInfo(resources2, restoreMediaFile, out firmwareInfo, out es))
                 {
                     // abort if we only need infomration from archive
                     if (currentAction == TransferAction.RestoreFileInfo)
@@ -587,7 +586,7 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
                                     try
                                     {
 
-                                        using (FileStream fs = new FileStream(currentityMedia, FileMode.Open, FileAccess.Read))
+                                        using (FileStream fs = new FileStream(restoreMediaFile, FileMode.Open, FileAccess.Read))
                                         {
                                             int epjSize = projConfig.SourceFileSize;
 
@@ -617,7 +616,7 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
                                             }
                                         }
 
-                                        currentityMedia = headerlessFileName;
+                                        restoreMediaFile = headerlessFileName;
                                         epjFilePath = tempEpjFileName;
                                     }
                                     catch (Exception e)
@@ -629,7 +628,7 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
                                 }
                             }
 
-                            res = runtimeLayer.Restore(sBaudrate, currentityMedia, epjFilePath, es);
+                            res = runtimeLayer.Restore(sBaudrate, restoreMediaFile, epjFilePath, es);
                         }
                         else
                         {
@@ -645,7 +644,7 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
                     TransferFinished(ENTRCE_RESULT_EX.ENTRCE_FAILED);
                 }
 
-                bRet = (res == true) ? TransferResults.Succeeded : TransferResults.Failed;
+                bRet = res ? TransferResults.Succeeded : TransferResults.Failed;
             }
             catch (OutOfMemoryException)
             {
@@ -857,11 +856,11 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
 
                     // Converting local time to UTC
                     // Datetime object with date time kind local created by style standard unix date timestamp (add seconds)
-                    DateTime localTime = DateTime.SpecifyKind(standardTime.AddSeconds(dateTime), DateTimeKind.Local);
+                    DateTime localTime = DateTime.SpecifyKind(unixEpoch.AddSeconds(dateTime), DateTimeKind.Local);
                     TimeZoneInfo localTimeZone = TimeZoneInfo.Local;
 
                     // TransferTools Format
-                    dateTime = (long)(TimeZoneInfo.ConvertTimeToUtc(localTime, localTimeZone) - standardTime).TotalSeconds;
+                    dateTime = (long)(TimeZoneInfo.ConvertTimeToUtc(localTime, localTimeZone) - unixEpoch).TotalSeconds;
 
 
                     Dictionary<string, object> settings = new Dictionary<string, object>();

@@ -46,9 +46,9 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
         private int currentCategory = 2;
 
         /// <summary>
-        /// Defines the standardTime
+        /// Defines the unixEpoch
         /// </summary>
-        private readonly DateTime standardTime = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+        private readonly DateTime unixEpoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
 
         /// <summary>
         /// Gets or sets the CancellationEvent
@@ -58,7 +58,7 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
         /// <summary>
         /// Defines the QML_FILE_EXTENSIONS
         /// </summary>
-        private static string[] QML_FILE_EXTENSIONS = new string[] { "*" + "." + "qml", "*" + "." + "qmlc" };
+        private static string[] QML_FILE_EXTENSIONS = new string[] { "*.qml", "*.qmlc" };
 
         /// <summary>
         /// Delegate method for set cancellation

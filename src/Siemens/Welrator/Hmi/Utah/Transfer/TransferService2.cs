@@ -527,8 +527,6 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
 
             string retval = string.Empty;
 
-			UtahApplication.CachedResourceManager(typeof(TransferService));
-
 			if (!string.IsNullOrEmpty(transferSettings))
 			{
 				try
@@ -749,11 +747,11 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
                     if (si != null)
                     {
                         bRetCode = true;
-                        DateTime dateTimeLocal = standardTime.AddSeconds(si.DateTime);
+                        DateTime dateTimeUtc = unixEpoch.AddSeconds(si.DateTime);
                         // The display format shows the local time for 1970-01-01 00:00:00. So need to convert it to local time.
                         TimeZoneInfo timeZoneInfo = TimeZoneInfo.Local;
-                        DateTime localDateTime = TimeZoneInfo.ConvertTimeFromUtc(dateTimeLocal, timeZoneInfo);
-                        dateTime = (long)(localDateTime - standardTime).TotalSeconds;
+                        DateTime localDateTime = TimeZoneInfo.ConvertTimeFromUtc(dateTimeUtc, timeZoneInfo);
+                        dateTime = (long)(localDateTime - unixEpoch).TotalSeconds;
                     }
 
                     lastTransferResult = bRetCode ? ENTRCE_RESULT_EX.ENTRCE_SUCCEEDED : ENTRCE_RESULT_EX.ENTRCE_FAILED;
