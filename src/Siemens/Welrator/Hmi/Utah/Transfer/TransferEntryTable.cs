@@ -408,9 +408,7 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
 
                     if (isValid && !IsMulticast(ip)) // filter multicast entry
                     {
-                        var contain = allDevices.ContainsKey(ip);
-                        
-                        if (!contain) // find dup entry
+                        if (!allDevices.ContainsKey(ip)) // find dup entry
                         {
                             allDevices.Add(ip, mac);
                         }
@@ -435,7 +433,7 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
 
             foreach(var address in deviceIPAddresses)
             {
-                if(address.IsIPv6LinkLocal == false)
+                if(!address.IsIPv6LinkLocal)
                 {
                     return address;
                 }
@@ -453,9 +451,9 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
 
         private PhysicalAddress GetMacAddress()
         {
-            var placcaptedInterfaces = NetworkInterface.GetAllNetworkInterfaces();
+            var networkInterfaces = NetworkInterface.GetAllNetworkInterfaces();
 
-            foreach (var iface in placcaptedInterfaces)
+            foreach (var iface in networkInterfaces)
             {
                 if (iface.NetworkInterfaceType == NetworkInterfaceType.Ethernet && iface.OperationalStatus == OperationalStatus.Up)
                 {

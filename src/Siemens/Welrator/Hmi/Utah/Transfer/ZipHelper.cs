@@ -320,7 +320,7 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
                 // start the process
                 ProcessStartInfo processStartInfo = new ProcessStartInfo();
                 processStartInfo.CreateNoWindow = true;
-                processStartInfo.FileName = System.IO.Path.Combine(processPath, processName.ToString().ToLower(CultureInfo.InvariantCulture));
+                processStartInfo.FileName = System.IO.Path.Combine(processPath, processName.ToLower(CultureInfo.InvariantCulture));
                 processStartInfo.Arguments = commandLine;
                 processStartInfo.RedirectStandardError = true;
                 processStartInfo.RedirectStandardOutput = true;
@@ -371,20 +371,20 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
         /// <returns>The <see cref="string"/></returns>
         private string GetProcessPath()
         {
-            string processPath = "";
+            string baseDirectory = "";
             if (currentContext is not null)
             {
                 if (((IServiceProvider)currentContext).GetService(typeof(IConfiguration)) is IConfiguration configService)
                 { 
-                    processPath = configService.BaseDirectory; 
+                    baseDirectory = configService.BaseDirectory; 
                 }
             }
             else
             {
-                processPath = Environment.CurrentDirectory;
+                baseDirectory = Environment.CurrentDirectory;
             }
 
-            return processPath = Path.Combine(processPath, @"Extern\VersionStore");
+            return Path.Combine(baseDirectory, @"Extern\VersionStore");
         }
 
 		/// <summary>
@@ -534,9 +534,9 @@ namespace Siemens.Welrator.Hmi.Utah.Transfer
 			try
 			{
                 LogHelper.WriteLog("ValidateSourceFileName " + sourceFileNameAndPath);
-                System.Text.ASCIIEncoding asen = new System.Text.ASCIIEncoding();
-                byte[] bytes = asen.GetBytes(fileName);
-				string fixedFileName = asen.GetString(bytes);
+                System.Text.ASCIIEncoding asciiEncoding = new System.Text.ASCIIEncoding();
+                byte[] bytes = asciiEncoding.GetBytes(fileName);
+				string fixedFileName = asciiEncoding.GetString(bytes);
 
 				StringBuilder sb = new StringBuilder(fixedFileName);
 
